@@ -1,4 +1,20 @@
 namespace Nucleus.Bridge.Contracts;
+/// <summary>The launcher itself: the handshake, its facts, and opening links and folders.</summary>
+[BridgeService("app")]
+public interface IAppService
+{
+    /// <summary>The version handshake.</summary>
+    HelloResponse Hello();
+
+    /// <summary>Launcher facts for the home screen and the About panel.</summary>
+    AppInfo GetInfo();
+
+    /// <summary>Opens a link in the system browser.</summary>
+    void OpenExternal(OpenExternalRequest request);
+
+    /// <summary>Opens a folder in Explorer.</summary>
+    void OpenPath(OpenPathRequest request);
+}
 /// <summary>Result of the version handshake.</summary>
 public sealed class HelloResponse
 {

@@ -82,7 +82,7 @@ namespace Nucleus.Coop.Services.Handlers
     /// </summary>
     public sealed class HubClient : IDisposable
     {
-        public const string IgdbImageRoot = "https://images.igdb.com/igdb/image/upload/";
+        public static readonly string IgdbImageRoot = Environment.GetEnvironmentVariable("NUCLEUS_HUB_IMAGES") ?? "https://images.igdb.com/igdb/image/upload/";
 
         /// <summary>
         /// ASCII letters and digits only, 1 to 64 long, so escaping in HandlerUrl never alters a

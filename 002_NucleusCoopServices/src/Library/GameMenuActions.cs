@@ -74,7 +74,7 @@ namespace Nucleus.Coop.Services.Library
                 DisableProfiles = meta.DisableProfiles,
                 CheckUpdate = meta.CheckUpdate,
                 SteamLanguage = meta.SteamLanguage ?? "App Setting",
-                ProfilesDisabledGlobally = App.Settings.App_Misc.DisableGameProfiles,
+                ProfilesDisabledGlobally = Gaming.App.Settings.App_Misc.DisableGameProfiles,
                 CoverExists = File.Exists(GameAssetFiles.CoverPath(game.GUID)),
                 ScreenshotsExist = Directory.Exists(GameAssetFiles.ScreenshotsFolder(game.GUID))
             };
@@ -226,7 +226,7 @@ namespace Nucleus.Coop.Services.Library
             if (!File.Exists(path))
                 throw new BridgeException(BridgeErrorKind.ItemUnavailable,
                     I18n.T("host.library.errors.handlerFileMissing"), new { fileNotFound = path });
-            var editor = App.Settings.App_Misc.TextEditorPath;
+            var editor = Gaming.App.Settings.App_Misc.TextEditorPath;
             try
             {
                 // The configured editor is used unless it is empty, "Default" or missing;
@@ -417,7 +417,7 @@ namespace Nucleus.Coop.Services.Library
             // reachable, and its failures are only logged.
             _ = Task.Run(async () =>
             {
-                try { if (await core.HubStatus.EnsureOnlineAsync(CancellationToken.None).ConfigureAwait(false)) await core.Updates.CheckAsync(targets, applyForceUpdates: false, CancellationToken.None).ConfigureAwait(false); }
+                try { if (await core.HubStatus.EnsureOnlineAsync(CancellationToken.None).ConfigureAwait(false)) await core.Updates.CheckAsync(targets, throwWhenOffline: false, CancellationToken.None).ConfigureAwait(false); }
                 catch (Exception ex) { ServiceLog.Warn("update check of " + gameId + " failed", ex); }
             });
             // A no-op await that keeps this method async on the turning-on path.

@@ -250,7 +250,7 @@ namespace Nucleus.Coop.Services.Library
         public Task<List<InstalledGame>> ScanInstalledGames()
             => Task.Run(InstalledGamesScanner.Scan);
 
-        public Task<string> FindExecutable(FindExecutableRequest request)
+        public Task<string?> FindExecutable(FindExecutableRequest request)
         {
             // Surrounding whitespace and double quotes are stripped, so a quoted "C:\Games" works
             // the same as C:\Games.
@@ -398,7 +398,7 @@ namespace Nucleus.Coop.Services.Library
                 try
                 {
                     if (await core.HubStatus.EnsureOnlineAsync(CancellationToken.None).ConfigureAwait(false))
-                        await core.Updates.CheckAsync(targets, forceManifest: false, CancellationToken.None).ConfigureAwait(false);
+                        await core.Updates.CheckAsync(targets, throwWhenOffline: false, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
@@ -654,7 +654,7 @@ namespace Nucleus.Coop.Services.Library
                 try
                 {
                     if (await core.HubStatus.EnsureOnlineAsync(CancellationToken.None).ConfigureAwait(false))
-                        await core.Updates.CheckAsync(targets, forceManifest: false, CancellationToken.None).ConfigureAwait(false);
+                        await core.Updates.CheckAsync(targets, throwWhenOffline: false, CancellationToken.None).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

@@ -96,7 +96,7 @@ namespace Nucleus.Coop.Services.Profiles
                     });
                     // Only these three kinds count as gamepads. Every other kind, including an
                     // unrecognised one, counts toward KeyboardMice.
-                    if (device == DeviceKind.Xbox || device == DeviceKind.DualShock || device == DeviceKind.Nintendo)
+                    if (device == DeviceKind.XInput || device == DeviceKind.DInput || device == DeviceKind.Sdl)
                     {
                         summary.Gamepads++;
                     }

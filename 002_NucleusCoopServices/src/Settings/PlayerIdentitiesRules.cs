@@ -107,7 +107,7 @@ namespace Nucleus.Coop.Services.Settings
             return (errors, identities);
         }
 
-        private static string CheckNickname(string nickname)
+        internal static string CheckNickname(string nickname)
         {
             if (nickname.Length > MaxNicknameLength)
             {

@@ -137,8 +137,8 @@ namespace Nucleus.Coop.Services.Settings
             schema.GamepadButtons = GamepadComboFormat.Buttons
                 .Select(b => new SettingChoice
                 {
-                    Value = b.Mask.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    Label = GamepadComboFormat.Name(b.Mask, gamepadType)
+                    Value = b.Code.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    Label = GamepadComboFormat.Name(b.Code, gamepadType)
                 })
                 .ToList();
             return schema;
@@ -395,16 +395,16 @@ namespace Nucleus.Coop.Services.Settings
                     if (keyboard)
                     {
                         var rows = SettingsCatalog.KeyboardReminderRows
-                            .Select(r => (r.action, values.TryGetValue(r.key, out string b) ? b : ""))
+                            .Select(r => (r.Label, values.TryGetValue(r.Key, out string b) ? b : ""))
                             .ToList();
                         ShortcutsReminderRenderer.RenderKeyboard(KeyboardReminderPath, rows);
                     }
                     if (gamepad)
                     {
                         var rows = SettingsCatalog.GamepadReminderRows
-                            .Select(r => (r.action,
+                            .Select(r => (r.Label,
                                           GamepadComboFormat.Parse(
-                                              values.TryGetValue(r.key, out string v) ? v : "",
+                                              values.TryGetValue(r.Key, out string v) ? v : "",
                                               2, out string _) ?? System.Array.Empty<int>()))
                             .ToList();
                         string images = System.IO.Path.Combine(NucleusPaths.GamepadImages, gamepadType);

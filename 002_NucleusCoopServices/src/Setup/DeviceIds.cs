@@ -46,7 +46,7 @@ internal static class DeviceIds
     {
         InputType.XInput => DeviceKind.XInput,
         InputType.DInput => DeviceKind.DInput,
-        InputType.SDL_GAMEPAD or InputType.SDL_JOYSTICK => DeviceKind.Sdl,
+        InputType.SDL2 or InputType.SDL3 => DeviceKind.Sdl,
         InputType.Keyboard => DeviceKind.Keyboard,
         InputType.RawMouse => DeviceKind.RawMouse,
         InputType.RawCombo => DeviceKind.RawCombo,
@@ -91,7 +91,7 @@ internal static class DeviceIds
     {
         InputType.DInput => "dinput:" + guid.ToString("D"),
         InputType.XInput => "xinput:" + apiIndex,
-        InputType.SDL_JOYSTICK or InputType.SDL_GAMEPAD => "sdl:" + apiIndex,
+        InputType.SDL2 or InputType.SDL3 => "sdl:" + apiIndex,
         InputType.Keyboard => "kb:single",
         InputType.RawMouse when hid == "MouseHandleZero" => "virtual-mouse",
         InputType.RawMouse => "rawmouse:" + hid,
@@ -136,7 +136,7 @@ internal static class DeviceIds
         {
             InputType.XInput => I18n.T("host.setup.devices.xinput", new { number = apiIndex + 1 }),
             InputType.DInput => I18n.T("host.setup.devices.dinput", new { number = apiIndex + 1 }),
-            InputType.SDL_JOYSTICK or InputType.SDL_GAMEPAD =>
+            InputType.SDL2 or InputType.SDL3 =>
                 apiIndex >= 0 ? I18n.T("host.setup.devices.controllerNumber", new { number = apiIndex + 1 }) : I18n.T("host.setup.devices.controller"),
             InputType.Keyboard => I18n.T("host.setup.devices.keyboardMouse"),
             InputType.RawMouse when hid == "MouseHandleZero" => I18n.T("host.setup.devices.virtualMouse"),

@@ -20,11 +20,11 @@ internal static class OptionsCodec
         // free text.
         if (option.Value is Enum)
         {
-            return OptionKind.Enum;
+            return OptionKind.Choice;
         }
         if (option.List != null)
         {
-            return option.List.Count > 0 ? OptionKind.Enum : OptionKind.FreeList;
+            return option.List.Count > 0 ? OptionKind.Choice : OptionKind.FreeList;
         }
         return OptionKind.Text;
     }
@@ -200,7 +200,7 @@ internal static class OptionsCodec
     {
         return KindOf(option) switch
         {
-            OptionKind.Enum => option.Value is Enum ? option.Value : option.List[0],
+            OptionKind.Choice => option.Value is Enum ? option.Value : option.List[0],
             OptionKind.FreeList => option.Value ?? "",
             _ => option.Value ?? ""
         };
@@ -222,7 +222,7 @@ internal static class OptionsCodec
 
         switch (KindOf(option))
         {
-            case OptionKind.Enum:
+            case OptionKind.Choice:
                 int? index = Resolve(option, stored);
                 matched = index != null;
                 // matched is false exactly when the default was substituted.

@@ -191,7 +191,7 @@ namespace Nucleus.Coop.Services.Setup
         /// <summary>
         /// Evaluated once per process and then cached. Any failure reads as not administrator.
         /// </summary>
-        private static readonly Lazy<bool> IsAdministrator = new Lazy<bool>(() =>
+        internal static readonly Lazy<bool> IsAdministrator = new Lazy<bool>(() =>
         {
             try { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
             catch (Exception) { return false; }

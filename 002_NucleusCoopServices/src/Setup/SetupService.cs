@@ -386,7 +386,7 @@ namespace Nucleus.Coop.Services.Setup
             {
                 // Fake devices, and XInput devices without a joystick, fall through to the default
                 // case and are refused.
-                case InputType.XINPUT when device.XInputJoystick != null && !device.IsFake:
+                case InputType.XInput when device.XInputJoystick != null && !device.IsFake:
                 {
                     var xj = device.XInputJoystick;
                     xj.SetVibration(new SharpDX.XInput.Vibration { LeftMotorSpeed = ushort.MaxValue, RightMotorSpeed = ushort.MaxValue });

@@ -572,7 +572,7 @@ namespace Nucleus.Coop.Services.Setup
             // back to custom step 0.
             var step = snapshot.Flow.Steps[snapshot.Flow.Current];
 
-            if (step.Kind == SetupStepKind.CustomOption)
+            if (step.Kind == SetupStepKind.Custom)
             {
                 var customStep = snapshot.CustomSteps[step.CustomStepIndex.GetValueOrDefault()];
 

@@ -1,0 +1,51 @@
+// Stand-in for the game engine's display helpers: the display modes of a monitor
+// (MonitorsDpiScaling) and the named colours of the split-screen divider (BackgroundColors).
+// The stand-in reads no display, so a monitor has no mode; no colour is named.
+// It also declares the two engine namespaces that the program imports without naming a type in
+// them (Nucleus.Gaming.App.Game, Nucleus.Gaming.Device), so that those imports resolve.
+using System.Collections.Generic;
+using System.Drawing;
+
+namespace Nucleus.Gaming.Tools.MonitorsDpiScaling
+{
+    public static class MonitorsDpiScaling
+    {
+        /// <summary>A display mode.</summary>
+        public struct DEVMODE
+        {
+            public int dmPelsWidth;
+            public int dmPelsHeight;
+        }
+
+        /// <summary>Reads a monitor's display mode by number; false past the last mode.</summary>
+        public static bool EnumDisplaySettings(string deviceName, int modeNum, ref DEVMODE devMode)
+        {
+            return false;
+        }
+    }
+}
+
+namespace Nucleus.Gaming.UI
+{
+    public static class BackgroundColors
+    {
+        /// <summary>The divider colours by name.</summary>
+        public static Dictionary<string, Color> ColorsDictionnary { get; } = new Dictionary<string, Color>();
+    }
+}
+
+namespace Nucleus.Gaming.App.Game
+{
+    /// <summary>Holds nothing: the namespace exists for the program's import of it.</summary>
+    internal static class NamespaceMarker
+    {
+    }
+}
+
+namespace Nucleus.Gaming.Device
+{
+    /// <summary>Holds nothing: the namespace exists for the program's import of it.</summary>
+    internal static class NamespaceMarker
+    {
+    }
+}
