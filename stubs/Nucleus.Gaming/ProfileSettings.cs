@@ -6,6 +6,7 @@
 // the settings under their own names, and in each "Data" entry "IdealProcessor", "Affinity" and
 // "PriorityClass". ReadProfileSettings, WriteProfileSettings and ResetProfileSettings are the
 // same values for loading a profile, saving a new one and unloading.
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json.Linq;
 
@@ -56,12 +57,16 @@ namespace Nucleus.Gaming.Coop
             return true;
         }
 
-        /// <summary>Takes the settings and the players' launch values from a profile file's object
-        /// (auto play, audio and the players themselves are read with the rest of the profile).</summary>
+        /// <summary>Takes the settings, auto play, audio and the players' identities and launch
+        /// values from a profile file's object.</summary>
         public static void ReadProfileSettings(JObject json)
         {
             Title = (string)json["Title"] ?? "";
             Notes = (string)json["Notes"] ?? "";
+            AutoPlay = (bool?)json["AutoPlay"]?["Enabled"] ?? false;
+            AudioCustomSettings = (bool?)json["AudioSettings"]?["Custom"] ?? false;
+            AudioDefaultSettings = !AudioCustomSettings;
+            AudioInstances = json["AudioSettings"]?["Instances"]?.ToObject<Dictionary<string, string>>() ?? new Dictionary<string, string>();
             UseNicknames = (bool?)json["UseNicknames"] ?? false;
             AutoDesktopScaling = (bool?)json["AutoDesktopScaling"] ?? false;
             SplitDiv = (bool?)json["SplitDiv"] ?? false;
@@ -84,6 +89,8 @@ namespace Nucleus.Gaming.Coop
             for (int i = 0; players != null && i < players.Count && i < ProfilePlayersList.Count; i++)
             {
                 PlayerInfo player = ProfilePlayersList[i];
+                player.Nickname = (string)players[i]["Nickname"];
+                player.SteamID = (long?)players[i]["SteamID"] ?? 0;
                 player.IdealProcessor = (string)players[i]["IdealProcessor"] ?? "";
                 player.Affinity = (string)players[i]["Affinity"] ?? "";
                 player.PriorityClass = (string)players[i]["PriorityClass"] ?? "";

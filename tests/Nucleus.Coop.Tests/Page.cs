@@ -25,11 +25,18 @@ namespace Nucleus.Coop.Tests
         private readonly PageStandIn.PageStandIn page;
         private int nextId;
 
+        /// <summary>The hub's address for the whole run: offline unless a test starts the hub stand-in on this port.</summary>
+        public static readonly int HubPort;
+
         static Page()
         {
             Environment.SetEnvironmentVariable("NUCLEUS_DATA", Data);
-            // Nothing answers here, so the hub is offline unless a test starts the hub stand-in.
-            Environment.SetEnvironmentVariable("NUCLEUS_HUB_URL", Environment.GetEnvironmentVariable("NUCLEUS_HUB_URL") ?? "http://127.0.0.1:9/");
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            HubPort = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Environment.SetEnvironmentVariable("NUCLEUS_HUB_URL", "http://127.0.0.1:" + HubPort + "/");
+            Environment.SetEnvironmentVariable("NUCLEUS_HUB_IMAGES", "http://127.0.0.1:" + HubPort + "/images/");
         }
 
         /// <param name="prepare">Runs on the emptied data folder before the program starts.</param>

@@ -9,6 +9,7 @@ using Nucleus.Bridge;
 using Nucleus.Bridge.Contracts;
 using Nucleus.Coop.Forms;
 using Nucleus.Coop.Services.Notices;
+using Nucleus.Coop.Services.Runtime;
 using Nucleus.Coop.Services.Setup;
 using Nucleus.Coop.Services.Startup;
 using Nucleus.Gaming;

@@ -13,7 +13,7 @@ namespace Nucleus.Coop.Services.Setup
     /// </summary>
     internal static class SnapshotMath
     {
-        public static Rect ToRect(this Rectangle rectangle) =>
+        public static Rect ToRect(Rectangle rectangle) =>
             new Rect { X = rectangle.X, Y = rectangle.Y, Width = rectangle.Width, Height = rectangle.Height };
 
         /// <summary>
