@@ -1,6 +1,7 @@
 // Stand-in for the game engine's display helpers: the display modes of a monitor
 // (MonitorsDpiScaling) and the named colours of the split-screen divider (BackgroundColors).
-// The stand-in reads no display, so a monitor has no mode; no colour is named.
+// The stand-in reads no display, so a monitor has no mode; the colours are the names the program's
+// settings offer for the divider.
 // It also declares the two engine namespaces that the program imports without naming a type in
 // them (Nucleus.Gaming.App.Game, Nucleus.Gaming.Device), so that those imports resolve.
 using System.Collections.Generic;
@@ -30,7 +31,11 @@ namespace Nucleus.Gaming.UI
     public static class BackgroundColors
     {
         /// <summary>The divider colours by name.</summary>
-        public static Dictionary<string, Color> ColorsDictionnary { get; } = new Dictionary<string, Color>();
+        public static Dictionary<string, Color> ColorsDictionnary { get; } = new Dictionary<string, Color>
+        {
+            ["Black"] = Color.Black, ["Gray"] = Color.Gray, ["White"] = Color.White, ["Dark Blue"] = Color.DarkBlue, ["Blue"] = Color.Blue, ["Purple"] = Color.Purple,
+            ["Pink"] = Color.Pink, ["Red"] = Color.Red, ["Orange"] = Color.Orange, ["Yellow"] = Color.Yellow, ["Green"] = Color.Green
+        };
     }
 }
 

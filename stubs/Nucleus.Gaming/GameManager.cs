@@ -187,7 +187,8 @@ namespace Nucleus.Gaming
 
                     // The user's state of the game stays with it across reloads.
                     game.MetaInfo = old?.MetaInfo ?? game.MetaInfo;
-                    game.UpdateAvailable = old?.UpdateAvailable ?? false;
+                    // An update marker belongs to the version it was found for.
+                    game.UpdateAvailable = old != null && old.UpdateAvailable && old.Hub.Handler.Version == game.Hub.Handler.Version;
                     Games[game.GUID] = game;
                     GameInfos[game.GUID] = game;
                     (previous == null ? changes.Added : previous.IsValid ? changes.Updated : changes.Fixed).Add(read);

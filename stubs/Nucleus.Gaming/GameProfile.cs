@@ -177,7 +177,8 @@ namespace Nucleus.Gaming.Coop
         public static void InitializeHandlerStartup(Action onEnded)
         {
             Saved = false;
-            I_GameHandler = new GenericGameHandler(Game, Instance, onEnded);
+            // The session's profile holds its players: the devices given a place, in order.
+            I_GameHandler = new GenericGameHandler(Game, new GameProfile { DevicesList = AssignedDevices.ToList(), Options = Instance.Options }, onEnded);
             if (Game.MetaInfo.SaveProfile && !Game.MetaInfo.DisableProfiles && !App_Misc.DisableGameProfiles)
             {
                 SaveProfile();

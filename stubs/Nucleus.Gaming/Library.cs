@@ -44,7 +44,7 @@ namespace Nucleus.Gaming.Coop
     {
         public bool Favorite { get; set; }
         public bool FirstLaunch { get; set; }
-        public bool CheckUpdate { get; set; }
+        public bool CheckUpdate { get; set; } = true;
         public bool DisableProfiles { get; set; }
         public bool SaveProfile { get; set; }
         public bool KeepSymLink { get; set; }

@@ -176,7 +176,8 @@ namespace Nucleus.Gaming
     /// The settings file Nucleus.ini of the data folder: [Section] lines, then key=value lines.
     /// Lists of short values (hotkeys, button codes, sort tokens) are one comma-separated value;
     /// lists of free texts (names, folders) are a section of their own keyed 0, 1, 2...
-    /// Each value written is saved at once; the file is read again when the data folder changes.
+    /// Each value written is saved at once; the file is read again when the data folder or the file
+    /// changed (a restart on the same folder reads what is on disk).
     /// </summary>
     internal static class SettingsFile
     {
@@ -184,6 +185,8 @@ namespace Nucleus.Gaming
             new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
 
         private static string loadedPath;
+
+        private static DateTime loadedStamp;
 
         private static string FilePath => Path.Combine(Globals.DataFolder, "Nucleus.ini");
 
@@ -286,13 +289,15 @@ namespace Nucleus.Gaming
         private static void Load()
         {
             string path = FilePath;
-            if (path == loadedPath)
+            DateTime stamp = File.GetLastWriteTimeUtc(path);
+            if (path == loadedPath && stamp == loadedStamp)
             {
                 return;
             }
 
             Sections.Clear();
             loadedPath = path;
+            loadedStamp = stamp;
             if (!File.Exists(path))
             {
                 return;
@@ -321,6 +326,7 @@ namespace Nucleus.Gaming
             Directory.CreateDirectory(Path.GetDirectoryName(loadedPath));
             File.WriteAllLines(loadedPath, Sections.Where(s => s.Value.Count > 0)
                 .SelectMany(s => new[] { "[" + s.Key + "]" }.Concat(s.Value.Select(v => v.Key + "=" + v.Value)).Concat(new[] { "" })));
+            loadedStamp = File.GetLastWriteTimeUtc(loadedPath);
         }
     }
 }

@@ -15,9 +15,31 @@ namespace Nucleus.PageStandIn
 {
     public sealed class PageStandIn : IDisposable
     {
-        private readonly Thread _ui;
         private readonly Action<string> _output;
         private MainWindow _window;
+
+        // Every window lives on one thread for the whole process, whose message loop keeps running:
+        // Mono's WindowsFormsSynchronizationContext posts through a single control, made on the
+        // first thread that makes a control, so what a later window posts to its context would
+        // otherwise go to a thread that has ended.
+        private static readonly Lazy<Control> Ui = new Lazy<Control>(() =>
+        {
+            Control pump = null;
+            var made = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                Application.EnableVisualStyles();
+                pump = new Control();
+                pump.CreateControl();
+                made.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            made.Wait();
+            return pump;
+        });
 
         /// <param name="output">Receives every response and event line, one at a time.</param>
         public PageStandIn(Action<string> output)
@@ -25,30 +47,21 @@ namespace Nucleus.PageStandIn
             var output_ = new object();
             _output = line => { lock (output_) output(line); };
             var ready = new ManualResetEventSlim();
-            Exception failure = null;
-            _ui = new Thread(() =>
+            try
             {
-                try
+                Ui.Value.Invoke(new Action(() =>
                 {
-                    Application.EnableVisualStyles();
                     _window = new MainWindow();
                     _window.Host.Outgoing += _output;
                     _window.Load += (s, e) => ready.Set();
-                }
-                catch (Exception ex)
-                {
-                    failure = ex;
-                    ready.Set();
-                    return;
-                }
-                Application.Run(_window);
-            });
-            _ui.SetApartmentState(ApartmentState.STA);
-            _ui.IsBackground = true;
-            _ui.Start();
+                    _window.Show();
+                }));
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException("The window could not start.", ex);
+            }
             ready.Wait();
-            if (failure != null)
-                throw new InvalidOperationException("The window could not start.", failure);
         }
 
         public MainWindow Window => _window;
@@ -78,7 +91,6 @@ namespace Nucleus.PageStandIn
         {
             if (_window.IsHandleCreated)
                 _window.Invoke(new Action(_window.Close));
-            _ui.Join(TimeSpan.FromSeconds(10));
         }
 
         public static int Main()

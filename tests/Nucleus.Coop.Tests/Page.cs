@@ -42,9 +42,15 @@ namespace Nucleus.Coop.Tests
         /// <param name="prepare">Runs on the emptied data folder before the program starts.</param>
         public Page(Action<string> prepare = null)
         {
-            if (Directory.Exists(Data))
-                Directory.Delete(Data, true);
+            for (int attempt = 1; Directory.Exists(Data); attempt++)
+            {
+                // The last program's background work may still log into the folder while it goes.
+                try { Directory.Delete(Data, true); }
+                catch (IOException) when (attempt < 20) { Thread.Sleep(50); }
+            }
             Directory.CreateDirectory(Path.Combine(Data, "handlers"));
+            // A fresh start of the program: the engine's static hub state is not known yet.
+            Nucleus.Gaming.Coop.Generic.Hub.Connected = Nucleus.Gaming.Coop.Generic.Hub.Checked = false;
             prepare?.Invoke(Data);
             page = new PageStandIn.PageStandIn(line => lines.Enqueue(JObject.Parse(line)));
         }

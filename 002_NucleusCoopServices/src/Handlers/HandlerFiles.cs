@@ -28,7 +28,7 @@ namespace Nucleus.Coop.Services.Handlers
             Directory.CreateDirectory(workFolder);
             // The trailing separator makes the prefix exact: with "C:\work\", the path
             // "C:\work2\x" fails, though it would pass "C:\work".
-            var root = Path.GetFullPath(workFolder).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(workFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var assetFolders = new List<string>();
             string scriptInFolder;
             HandlerScriptInfo script;
