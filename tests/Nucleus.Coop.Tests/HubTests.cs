@@ -187,6 +187,8 @@ namespace Nucleus.Coop.Tests
             StartHub();
             using (var page = new Page(InLibrary(("hubgame", "abc", 3))))
             {
+                // The update check at start probes the hub; until its answer, the hub counts as offline.
+                Assert.True((bool)page.WaitForEvent("app.hubStatusChanged")["online"]);
                 page.Call("library.downloadArtwork", new { gameId = "hubgame" });
                 var details = page.Call("library.get", new { gameId = "hubgame" });
                 Assert.Equal("https://covers.nucleus.example/hubgame.jpeg", (string)details["summary"]["coverUrl"]);
