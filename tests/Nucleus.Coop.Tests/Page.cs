@@ -10,6 +10,14 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
 namespace Nucleus.Coop.Tests
 {
     /// <summary>
@@ -27,6 +35,13 @@ namespace Nucleus.Coop.Tests
 
         /// <summary>The hub's address for the whole run: offline unless a test starts the hub stand-in on this port.</summary>
         public static readonly int HubPort;
+
+        /// <summary>
+        /// The program reads these settings once per process, so they are set before any test
+        /// touches its code, whichever test runs first.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void SetUpRun() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Page).TypeHandle);
 
         static Page()
         {

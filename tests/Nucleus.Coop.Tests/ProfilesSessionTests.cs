@@ -78,11 +78,9 @@ namespace Nucleus.Coop.Tests
                 Assert.True(DateTime.UtcNow < until, what);
         }
 
-        private static readonly FieldInfo AskedState = typeof(Form).GetField("window_state", BindingFlags.NonPublic | BindingFlags.Instance);
-
-        /// <summary>The state the program gave the window. With no window manager on the test display
-        /// the window itself never changes state, so under Mono the form's own field tells it.</summary>
-        private static FormWindowState WindowState(Page page) => (FormWindowState)page.Window.Invoke(new Func<object>(() => AskedState?.GetValue(page.Window) ?? page.Window.WindowState));
+        /// <summary>Waits for the window to reach the state (the window manager applies it a moment later).</summary>
+        private static void WindowBecomes(Page page, FormWindowState state) =>
+            Eventually(() => (FormWindowState)page.Window.Invoke(new Func<object>(() => page.Window.WindowState)) == state, "the window is not " + state);
 
         /// <summary>The current settings, changed, sent back; returns the fields refused.</summary>
         private static string[] Save(Page page, Action<JObject> change)
@@ -208,7 +206,7 @@ namespace Nucleus.Coop.Tests
                 {
                     Assert.Equal("initializing " + Id, started["state"] + " " + started["gameId"]);
                     Assert.NotNull((DateTime?)started["startedAt"]);
-                    Assert.Equal(FormWindowState.Minimized, WindowState(page));
+                    WindowBecomes(page, FormWindowState.Minimized);
                     Assert.True(SetupSession.SessionRunning);
                     Assert.Equal("sessionRunning", Reason(page.Fail("session.play")));
                 }, waitRunning: false);
@@ -301,7 +299,7 @@ namespace Nucleus.Coop.Tests
                     Eventually(() => !SetupSession.SessionRunning, "the session did not end");
                 });
                 Assert.Equal("open", (string)after["state"]);
-                Assert.Equal(FormWindowState.Normal, WindowState(page));
+                WindowBecomes(page, FormWindowState.Normal);
                 var summary = after["lastSession"];
                 Assert.Equal(Id + " True keyboard", string.Join(" ", summary["gameId"], summary["launched"], summary["players"].Single()["devices"].Single()["kind"]));
                 Assert.True((DateTime)summary["endedAt"] >= (DateTime)summary["startedAt"]);
@@ -413,7 +411,7 @@ namespace Nucleus.Coop.Tests
                 {
                     page.Call("setup.join", new { deviceId = Kb });
                     Eventually(() => (string)page.Call("session.get")["state"] != "open", "the profile did not play by itself");
-                    Assert.Equal(FormWindowState.Minimized, WindowState(page));
+                    WindowBecomes(page, FormWindowState.Minimized);
                 }
                 finally
                 {

@@ -294,6 +294,18 @@ namespace Nucleus.Coop.Tests
         }
 
         [Fact]
+        public void APadPressedWhileTheSetupIsOpenShowsItself()
+        {
+            using (var page = WithGame())
+            {
+                Open(page);
+                Pad(2);
+                Eventually(() => page.Events("setup.changed").Any(e => e["snapshot"]["devices"].Any(d => (string)d["id"] == "xinput:2" && (bool)d["revealed"])),
+                    "the pad reaches the page without a command");
+            }
+        }
+
+        [Fact]
         public void RumbleShakesAPadForAMoment()
         {
             Pad(0);

@@ -40,6 +40,7 @@ namespace Nucleus.Coop.Services.Setup
         private bool autoPlayPending;
         private DateTime deviceLostMutedUntil = DateTime.MinValue;
         private CancellationTokenSource updateCheck;
+        private readonly Timer devicePoll;
 
         public SetupSession(IBridgeEvents events, SynchronizationContext ui, IHandlerUpdater handlerUpdater, AudioOutputs audio)
         {
@@ -50,6 +51,7 @@ namespace Nucleus.Coop.Services.Setup
             LibraryHooks.SetupInvalidated += OnSetupInvalidated;
             LibraryHooks.HandlersReplaced += OnHandlersReplaced;
             LibraryHooks.GameProfilesSettingChanged += OnGameProfilesSettingChanged;
+            devicePoll = new Timer(_ => Post(PollDevices), null, 500, Timeout.Infinite);
         }
 
         public IBridgeEvents Events { get; }
@@ -343,6 +345,16 @@ namespace Nucleus.Coop.Services.Setup
             deviceLostMutedUntil = DateTime.UtcNow + duration;
         }
 
+        // Pads plugged in, pressed or pulled out while the setup is open reach the page; held back
+        // by SuppressDeviceLost while the devices are enumerated again.
+        private void PollDevices() => Guarded("device poll", () =>
+        {
+            devicePoll.Change(500, Timeout.Infinite);
+            if (!IsOpen || SessionActive || DateTime.UtcNow < deviceLostMutedUntil) return;
+            DevicesFunctions.UpdateDevices();
+            Commit();
+        });
+
         // ---- snapshots -----------------------------------------------------------------------
 
         /// <summary>The setup as it stands; setup.changed goes out only if it changed since the last one sent.</summary>
@@ -455,6 +467,7 @@ namespace Nucleus.Coop.Services.Setup
             LibraryHooks.HandlersReplaced -= OnHandlersReplaced;
             LibraryHooks.GameProfilesSettingChanged -= OnGameProfilesSettingChanged;
             updateCheck?.Cancel();
+            devicePoll.Dispose();
         }
     }
 }
