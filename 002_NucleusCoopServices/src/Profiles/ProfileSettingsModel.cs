@@ -20,7 +20,6 @@ namespace Nucleus.Coop.Services.Profiles
         /// <summary>Each custom layout line count allows 0 to 5, as the app's layout settings do.</summary>
         private const int MaxCustomLayoutLines = 5;
 
-        private static readonly Regex SteamIdPattern = new Regex("^[0-9]{17}$", RegexOptions.CultureInvariant);
 
         private static readonly Regex ResolutionPattern = new Regex("^[0-9]+X[0-9]+$", RegexOptions.CultureInvariant);
 
@@ -210,7 +209,7 @@ namespace Nucleus.Coop.Services.Profiles
                     if (error != null) Refuse("slots.nickname", error, i);
                 }
 
-                if (slot.SteamId != before.SteamId && !string.IsNullOrEmpty(slot.SteamId) && !SteamIdPattern.IsMatch(slot.SteamId))
+                if (slot.SteamId != before.SteamId && !string.IsNullOrEmpty(slot.SteamId) && !PlayerIdentitiesRules.SteamIdPattern.IsMatch(slot.SteamId))
                     Refuse("slots.steamId", I18n.T("host.settings.players.errors.steamIdFormat"), i);
                 // Processors are numbered from 0; the affinity lists them separated by commas.
                 if (slot.IdealProcessor != before.IdealProcessor && !string.IsNullOrEmpty(slot.IdealProcessor) && !IsProcessor(slot.IdealProcessor))

@@ -17,7 +17,7 @@ namespace Nucleus.Coop.Services.Settings
 
         public const int MaxNicknameLength = 9;
 
-        private static readonly Regex SteamIdPattern = new Regex("^[0-9]{17}$", RegexOptions.CultureInvariant);
+        internal static readonly Regex SteamIdPattern = new Regex("^[0-9]{17}$", RegexOptions.CultureInvariant);
 
         public static string DefaultNickname(int number)
         {
