@@ -1,7 +1,6 @@
 // Stand-in for the SharpDX.XInput game controller library: the controller, state and vibration
 // types that the program and the engine stand-in use. No device is read: a controller reports
 // not connected until a caller sets its state with Controller.SetState.
-using System;
 
 namespace SharpDX.XInput
 {
@@ -41,11 +40,6 @@ namespace SharpDX.XInput
 
         public Controller(int userIndex)
         {
-            if (userIndex < 0 || userIndex >= SlotCount)
-            {
-                throw new ArgumentOutOfRangeException(nameof(userIndex));
-            }
-
             UserIndex = userIndex;
         }
 

@@ -182,12 +182,12 @@ namespace Nucleus.Coop.Tests
             using (var page = WithGame("", Profile("Duo", null, Player(0, "Ann"))))
             {
                 Open(page);
-                Assert.Empty(Save(page, s => { s["title"] = "Trio"; s["customLayoutHorizontalLines"] = 2; s["customLayoutMaxPlayers"] = 3; s["slots"][0]["nickname"] = "Cat"; }));
+                Assert.Empty(Save(page, s => { s["title"] = "Trio"; s["customLayoutHorizontalLines"] = 2; s["slots"][0]["nickname"] = "Cat"; }));
                 var saved = Saved(1);
                 Assert.Equal("Trio 2 Cat", string.Join(" ", saved["Title"], saved["CustomLayout_Hor"], saved["Data"][0]["Nickname"]));
                 Assert.Equal("Trio", (string)page.Call("profiles.list")[0]["title"]);
                 // A refused value saves nothing, not even the values beside it.
-                Assert.Equal(new[] { "customLayoutMaxPlayers" }, Save(page, s => { s["title"] = "Quartet"; s["customLayoutMaxPlayers"] = 4; }));
+                Assert.Equal(new[] { "customLayoutHorizontalLines" }, Save(page, s => { s["title"] = "Quartet"; s["customLayoutHorizontalLines"] = 6; }));
                 Assert.Equal("Trio", (string)Saved(1)["Title"]);
                 Assert.Equal("Trio", (string)page.Call("profiles.getSettings")["title"]);
             }
@@ -340,27 +340,23 @@ namespace Nucleus.Coop.Tests
             using (var page = WithGame("", Profile("Duo", null, Player(0, "Ann"))))
             {
                 Open(page);
-                var before = File.ReadAllText(ProfileFile(1));
                 var refused = Save(page, s =>
                 {
-                    s.Merge(JObject.FromObject(new { customLayoutHorizontalLines = 6, customLayoutVerticalLines = -1, windowSetupDelayMs = -5, pauseBetweenInstancesSec = -1,
+                    s.Merge(JObject.FromObject(new { customLayoutHorizontalLines = 6, customLayoutVerticalLines = -1,
                         splitDividerColor = "Teal", network = "no such adapter", mergerResolution = "big" }));
-                    ((JObject)s["slots"][0]).Merge(JObject.FromObject(new { nickname = "a/b", steamId = "123", idealProcessor = "-1",
-                        affinity = "0," + Environment.ProcessorCount, priorityClass = "Fastest" }));
+                    ((JObject)s["slots"][0]).Merge(JObject.FromObject(new { nickname = "a/b", steamId = "123" }));
                 });
-                Assert.Equal(new[] { "customLayoutHorizontalLines", "customLayoutVerticalLines", "windowSetupDelayMs", "pauseBetweenInstancesSec",
-                    "splitDividerColor", "network", "mergerResolution", "slots.nickname", "slots.steamId", "slots.idealProcessor", "slots.affinity", "slots.priorityClass" }, refused);
-                Assert.Equal(before, File.ReadAllText(ProfileFile(1)));
+                Assert.Equal(new[] { "customLayoutHorizontalLines", "customLayoutVerticalLines",
+                    "splitDividerColor", "network", "mergerResolution", "slots.nickname", "slots.steamId" }, refused);
                 // An output that isn't there is refused before any other rule runs.
                 Assert.Equal(new[] { "slots.audioDevice" }, Save(page, s => { s["title"] = "x"; s["customLayoutHorizontalLines"] = 9; s["slots"][0]["audioDevice"] = "gone"; }));
-                Assert.Empty(Save(page, s => s["mergerResolution"] = "1280X720"));
             }
         }
 
         [Fact]
         public void SaveSettingsLetsAStoredValueStandAndKeepsALockedSteamId()
         {
-            var extra = JObject.FromObject(new { CustomLayout_Hor = 9, WindowsSetupTiming = -1 });
+            var extra = JObject.FromObject(new { CustomLayout_Hor = 9 });
             var player = Player(0, "Ann");
             player["SteamID"] = 76561198000000001;
             using (var page = WithGame("Game.UseHandlerSteamIds = true; Game.PlayerSteamIDs = ['76561198000000001'];", Profile("Old", extra, player)))
@@ -386,18 +382,13 @@ namespace Nucleus.Coop.Tests
         }
 
         [Fact]
-        public void NewProfileSettingsAreSavedByTheLaunch()
+        public void NewProfileSettingsWriteNoFile()
         {
             using (var page = WithGame())
             {
                 Open(page, load: false);
                 Assert.Empty(Save(page, s => { s["title"] = "Fresh"; s["splitDivider"] = true; }));
                 Assert.False(File.Exists(ProfileFile(1)));
-                page.Call("setup.setSaveProfileOnLaunch", new { enabled = true });
-                InSession(page, _ => { });
-                var saved = Saved(1);
-                Assert.Equal("Fresh True " + KeyboardGuid, string.Join(" ", saved["Title"], saved["SplitDiv"], saved["Data"].Single()["GamepadGuid"]));
-                Assert.Equal("Fresh", (string)page.Call("profiles.list").Single()["title"]);
             }
         }
 

@@ -250,7 +250,7 @@ namespace Nucleus.Coop.Services.Library
         public Task<List<InstalledGame>> ScanInstalledGames()
             => Task.Run(InstalledGamesScanner.Scan);
 
-        public Task<string?> FindExecutable(FindExecutableRequest request)
+        public Task<string> FindExecutable(FindExecutableRequest request)
         {
             // Surrounding whitespace and double quotes are stripped, so a quoted "C:\Games" works
             // the same as C:\Games.

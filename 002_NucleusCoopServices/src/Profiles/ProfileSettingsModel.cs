@@ -1,12 +1,10 @@
-using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Nucleus.Coop.Services.Settings;
 using Nucleus.Gaming.Coop;
 using Nucleus.Gaming.Localization;
+using Nucleus.Gaming.UI;
 
 namespace Nucleus.Coop.Services.Profiles
 {
@@ -19,9 +17,6 @@ namespace Nucleus.Coop.Services.Profiles
     {
         /// <summary>Each custom layout line count allows 0 to 5, as the app's layout settings do.</summary>
         private const int MaxCustomLayoutLines = 5;
-
-
-        private static readonly Regex ResolutionPattern = new Regex("^[0-9]+X[0-9]+$", RegexOptions.CultureInvariant);
 
         public bool IsNew { get; set; }
         public string Title { get; set; } = "";
@@ -174,19 +169,11 @@ namespace Nucleus.Coop.Services.Profiles
                 Refuse("customLayoutHorizontalLines", Range(0, MaxCustomLayoutLines));
             if (CustomLayoutVer != current.CustomLayoutVer && (CustomLayoutVer < 0 || CustomLayoutVer > MaxCustomLayoutLines))
                 Refuse("customLayoutVerticalLines", Range(0, MaxCustomLayoutLines));
-            // A custom layout holds at most one player per cell.
-            int cells = (CustomLayoutHor + 1) * (CustomLayoutVer + 1);
-            if (CustomLayoutMax != current.CustomLayoutMax && (CustomLayoutMax < 1 || CustomLayoutMax > cells))
-                Refuse("customLayoutMaxPlayers", Range(1, cells));
-            if (WindowsSetupTimingMs != current.WindowsSetupTimingMs && WindowsSetupTimingMs < 0)
-                Refuse("windowSetupDelayMs", I18n.T("host.profiles.errors.notNegative"));
-            if (PauseBetweenInstanceLaunchSec != current.PauseBetweenInstanceLaunchSec && PauseBetweenInstanceLaunchSec < 0)
-                Refuse("pauseBetweenInstancesSec", I18n.T("host.profiles.errors.notNegative"));
-            if (SplitDivColor != current.SplitDivColor && !SettingsCatalog.SplitColors.Contains(SplitDivColor))
+            if (SplitDivColor != current.SplitDivColor && !BackgroundColors.ColorsDictionnary.ContainsKey(SplitDivColor))
                 Refuse("splitDividerColor", I18n.T("host.settings.errors.notAChoice"));
             if (Network != current.Network && !SystemChoices.NetworkAdapters().Any(c => c.Value == Network))
                 Refuse("network", I18n.T("host.settings.errors.notAChoice"));
-            if (MergerResolution != current.MergerResolution && !string.IsNullOrEmpty(MergerResolution) && !ResolutionPattern.IsMatch(MergerResolution))
+            if (MergerResolution != current.MergerResolution && !string.IsNullOrEmpty(MergerResolution) && !SystemChoices.MergerResolutions().Any(c => c.Value == MergerResolution))
                 Refuse("mergerResolution", I18n.T("host.settings.errors.notAChoice"));
 
             // Mute audio only excludes the two other cutscenes options; the error goes on the
@@ -211,23 +198,9 @@ namespace Nucleus.Coop.Services.Profiles
 
                 if (slot.SteamId != before.SteamId && !string.IsNullOrEmpty(slot.SteamId) && !PlayerIdentitiesRules.SteamIdPattern.IsMatch(slot.SteamId))
                     Refuse("slots.steamId", I18n.T("host.settings.players.errors.steamIdFormat"), i);
-                // Processors are numbered from 0; the affinity lists them separated by commas.
-                if (slot.IdealProcessor != before.IdealProcessor && !string.IsNullOrEmpty(slot.IdealProcessor) && !IsProcessor(slot.IdealProcessor))
-                    Refuse("slots.idealProcessor", Range(0, Environment.ProcessorCount - 1), i);
-                if (slot.Affinity != before.Affinity && !string.IsNullOrEmpty(slot.Affinity) && !slot.Affinity.Split(',').All(IsProcessor))
-                    Refuse("slots.affinity", Range(0, Environment.ProcessorCount - 1), i);
-                if (slot.PriorityClass != before.PriorityClass && !string.IsNullOrEmpty(slot.PriorityClass)
-                    && !Enum.GetNames(typeof(ProcessPriorityClass)).Contains(slot.PriorityClass))
-                    Refuse("slots.priorityClass", I18n.T("host.settings.errors.notAChoice"), i);
             }
 
             return errors;
-        }
-
-        private static bool IsProcessor(string text)
-        {
-            return int.TryParse(text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int number)
-                && number < Environment.ProcessorCount;
         }
 
         private static string Range(int min, int max)

@@ -6,7 +6,7 @@ namespace Nucleus.Coop.Services.Startup
 {
     /// <summary>
     /// Watches the handlers folder and raises <see cref="Changed"/> once after a burst of file
-    /// events, on a pool thread. The ".install-*" work folders of an install in progress are ignored.
+    /// events, on a pool thread.
     /// </summary>
     public sealed class HandlersWatcher : IDisposable
     {
@@ -18,7 +18,7 @@ namespace Nucleus.Coop.Services.Startup
         public HandlersWatcher(string folder)
         {
             timer = new Timer(_ => Changed?.Invoke(), null, Timeout.Infinite, Timeout.Infinite);
-            watcher = new FileSystemWatcher(folder) { IncludeSubdirectories = true };
+            watcher = new FileSystemWatcher(folder);
             watcher.Changed += OnEvent;
             watcher.Created += OnEvent;
             watcher.Deleted += OnEvent;
@@ -30,9 +30,6 @@ namespace Nucleus.Coop.Services.Startup
 
         private void OnEvent(object sender, FileSystemEventArgs e)
         {
-            string relative = e.FullPath.Substring(watcher.Path.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            if (relative.StartsWith(".install-", StringComparison.OrdinalIgnoreCase))
-                return;
             timer.Change(Quiet, Timeout.InfiniteTimeSpan);
         }
 

@@ -11,7 +11,7 @@ namespace Nucleus.Coop.Services.Startup
 
         public UiDispatcher(SynchronizationContext ui)
         {
-            this.ui = ui ?? throw new ArgumentNullException(nameof(ui));
+            this.ui = ui;
         }
 
         public Task InvokeAsync(Action action) => InvokeAsync(() =>
