@@ -18,11 +18,11 @@ namespace Nucleus.Coop
     public sealed class MainWindow : Form, IHostShell
     {
         /// <summary>The page's origin; the page's files are served under it from the ui folder.</summary>
-        public const string PageOrigin = "https://app.nucleus.example/";
+        private const string PageOrigin = "https://app.nucleus.example/";
 
-        private readonly CompositionRoot _root;
-        private WebView2 _webView;
-        private WebView2Transport _transport;
+        private readonly CompositionRoot root;
+        private WebView2 webView;
+        private WebView2Transport transport;
 
         public MainWindow()
         {
@@ -30,10 +30,10 @@ namespace Nucleus.Coop
             ClientSize = new Size(1280, 800);
             // Creating the form installs the window's synchronization context on this thread.
             UiContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
-            _root = new CompositionRoot(this, () => _webView?.CoreWebView2?.Environment.BrowserVersionString);
+            root = new CompositionRoot(this, () => webView?.CoreWebView2?.Environment.BrowserVersionString);
         }
 
-        public BridgeHost Host => _root.Host;
+        public BridgeHost Host => root.Host;
 
         public nint WindowHandle => Handle;
 
@@ -54,25 +54,25 @@ namespace Nucleus.Coop
             base.OnLoad(e);
             try
             {
-                _webView = new WebView2 { Dock = DockStyle.Fill };
-                Controls.Add(_webView);
-                await _webView.EnsureCoreWebView2Async();
+                webView = new WebView2 { Dock = DockStyle.Fill };
+                Controls.Add(webView);
+                await webView.EnsureCoreWebView2Async();
                 Map(new Uri(PageOrigin).Host, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui"));
                 Map("handlers.nucleus.example", Nucleus.Gaming.GameManager.Instance.GetJsScriptsPath());
                 foreach (var (host, folder) in NucleusPaths.Served)
                     Map(host, folder);
-                _transport = new WebView2Transport(_webView.CoreWebView2, Host, PageOrigin);
-                _webView.CoreWebView2.NavigationCompleted += (s, a) => PageState = a.IsSuccess ? UiPageState.Ready : UiPageState.Unavailable;
-                _webView.CoreWebView2.Navigate(PageOrigin + "index.html");
+                transport = new WebView2Transport(webView.CoreWebView2, Host, PageOrigin);
+                webView.CoreWebView2.NavigationCompleted += (s, a) => PageState = a.IsSuccess ? UiPageState.Ready : UiPageState.Unavailable;
+                webView.CoreWebView2.Navigate(PageOrigin + "index.html");
             }
             catch (Exception ex)
             {
                 // No WebView2 runtime (or its loader) on this machine.
                 ServiceLog.Warn("the page is unavailable: WebView2 could not start", ex);
                 PageState = UiPageState.Unavailable;
-                if (_webView != null)
+                if (webView != null)
                 {
-                    Controls.Remove(_webView);
+                    Controls.Remove(webView);
                 }
                 Controls.Add(new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Text = "The page is unavailable: WebView2 could not start." });
             }
@@ -81,13 +81,13 @@ namespace Nucleus.Coop
         private void Map(string host, string folder)
         {
             Directory.CreateDirectory(folder);
-            _webView.CoreWebView2.SetVirtualHostNameToFolderMapping(host, folder, CoreWebView2HostResourceAccessKind.Allow);
+            webView.CoreWebView2.SetVirtualHostNameToFolderMapping(host, folder, CoreWebView2HostResourceAccessKind.Allow);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            _transport?.Dispose();
-            _root.Dispose();
+            transport?.Dispose();
+            root.Dispose();
             base.OnFormClosed(e);
         }
     }

@@ -44,8 +44,8 @@ namespace Nucleus.PageStandIn
         /// <param name="output">Receives every response and event line, one at a time.</param>
         public PageStandIn(Action<string> output)
         {
-            var output_ = new object();
-            _output = line => { lock (output_) output(line); };
+            var gate = new object();
+            _output = line => { lock (gate) output(line); };
             var ready = new ManualResetEventSlim();
             try
             {

@@ -13,7 +13,7 @@ namespace Nucleus.Coop.Services.Startup
     {
         private static readonly object Gate = new object();
 
-        public static string FilePath { get; } = Path.Combine(NucleusPaths.Data, "debug-log.txt");
+        private static string FilePath { get; } = Path.Combine(NucleusPaths.Data, "debug-log.txt");
 
         public static void Info(string message) => Write("INFO", message, null);
 
