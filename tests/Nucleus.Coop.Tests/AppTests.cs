@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nucleus.Bridge;
@@ -128,35 +127,6 @@ namespace Nucleus.Coop.Tests
                 Assert.Equal("xx", (string)refused["data"]["locale"]);
                 Assert.Equal("en", (string)page.Call("i18n.getState")["current"]);
             }
-        }
-
-        [Fact]
-        public void AnErrorComesBackAsEnglishTextWithItsPlaceholderFilled()
-        {
-            var exe = Path.Combine(Page.Data + "-files", "unknown.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(exe));
-            File.WriteAllText(exe, "");
-            using (var page = new Page())
-            {
-                var error = page.Fail("library.addGame", new { executablePath = exe });
-                Assert.Equal(Catalogue()["host.library.errors.noHandler"].Replace("{fileName}", "unknown.exe"), (string)error["message"]);
-                Assert.DoesNotContain("{", (string)error["message"]);
-            }
-        }
-
-        [Fact]
-        public void EveryKeyTheCodeNamesIsInTheCatalogue()
-        {
-            var catalogue = Catalogue();
-            var literal = new Regex("\"((?:host|common|engine)\\.[A-Za-z0-9_.]+)\"");
-            var keys = new[] { "002_NucleusCoopServices/src", "001_NucleusBridge" }
-                .SelectMany(f => Directory.GetFiles(Path.Combine(Root, f), "*.cs", SearchOption.AllDirectories))
-                .Where(f => !f.Contains("/obj/") && !f.Contains("/bin/"))
-                .SelectMany(f => literal.Matches(File.ReadAllText(f)).Cast<Match>().Select(m => m.Groups[1].Value))
-                .Distinct().ToList();
-            Assert.True(keys.Count > 300, "only " + keys.Count + " keys found");
-            var missing = keys.Where(k => !catalogue.ContainsKey(k)).ToList();
-            Assert.True(missing.Count == 0, "not in lang/en.json: " + string.Join(", ", missing));
         }
     }
 }

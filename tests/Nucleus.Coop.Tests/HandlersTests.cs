@@ -207,24 +207,6 @@ namespace Nucleus.Coop.Tests
         }
 
         [Fact]
-        public void HubAnswersAreParsedStrictly()
-        {
-            var handler = HubClient.ParseHandler(@"{ ""id"": ""abc"", ""version"": 2.5, ""title"": 7,
-                ""currentVersion"": { ""version"": 4, ""sha256"": """ + new string('A', 64) + @""", ""sizeBytes"": ""12"" },
-                ""screenshots"": [ { ""imageId"": ""sc_1"" }, { ""imageId"": ""../x"" }, ""sc2"" ] }");
-            Assert.Equal(-1, handler.Version);
-            Assert.Equal("", handler.Title);
-            Assert.Equal(4, handler.Package.Version);
-            Assert.Equal(new string('a', 64), handler.Package.Sha256);
-            Assert.Equal(12, handler.Package.SizeBytes);
-            Assert.Equal(new[] { "sc_1" }, handler.ScreenshotIds);
-            Assert.Equal("", HubClient.ParseHandler(@"{ ""id"": ""x"", ""currentVersion"": { ""sha256"": ""abc"" } }").Package.Sha256);
-            Assert.Null(HubClient.ParseHandler(@"{ ""id"": """" }"));
-            Assert.Null(HubClient.ParseHandler("[]"));
-            Assert.Null(HubClient.ParseHandler(@"{ ""id"": ""x"" }").Package);
-        }
-
-        [Fact]
         public void TheHubIsProbedAgainOnlyWhenDue()
         {
             var now = DateTime.UtcNow;

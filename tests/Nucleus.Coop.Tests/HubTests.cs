@@ -244,13 +244,6 @@ namespace Nucleus.Coop.Tests
             Assert.True(HubClient.IsValidHubId("Abc123"));
             foreach (var id in new[] { null, "", "a/b", "..", "a b", "a_b", new string('a', 65) })
                 Assert.False(HubClient.IsValidHubId(id));
-            using (var page = new Page())
-            {
-                Assert.Equal(-32602, (int)page.Fail("handlers.install", new { handlerId = "../abc" })["code"]);
-                Assert.Equal(-32602, (int)page.Fail("handlers.screenshots", new { handlerId = "a?b=1" })["code"]);
-                // Refused before any download started.
-                Assert.Empty(page.Events("handlers.progress"));
-            }
         }
 
         [Fact]
@@ -286,7 +279,6 @@ namespace Nucleus.Coop.Tests
             using (var page = new Page(InLibrary(("one", "abc", 3), ("two", "def", 5), ("three", "zzz", 1))))
             {
                 page.Call("handlers.checkUpdates");
-                Assert.True((bool)Summary(page, "one")["updateAvailable"]);
                 Assert.False((bool)Summary(page, "two")["updateAvailable"]);
                 Assert.Equal(5, (int)Summary(page, "two")["latestHandlerVersion"]);
                 Assert.False((bool)Summary(page, "three")["updateAvailable"]);

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Nucleus.Bridge;
 using Nucleus.Bridge.Contracts;
 using Nucleus.Coop.Services.Library;
 using Nucleus.Gaming.Coop.Search;
 using Xunit;
+using static Nucleus.Coop.Tests.Page;
 
 namespace Nucleus.Coop.Tests
 {
@@ -41,12 +41,6 @@ namespace Nucleus.Coop.Tests
             File.WriteAllText(Path.Combine(data, "userprofile.json"), new JObject { ["Games"] = new JArray(entry) }.ToString());
             prepare?.Invoke(data);
         });
-
-        private static void Eventually(Func<bool> condition, string what)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(10); !condition(); Thread.Sleep(50))
-                Assert.True(DateTime.UtcNow < until, what);
-        }
 
         private static bool Changed(Page page, string gameId)
             => page.Events("library.changed").Any(e => e["gameIds"].Any(g => (string)g == gameId));

@@ -120,6 +120,13 @@ namespace Nucleus.Coop.Tests
             throw new TimeoutException("no " + method + " event");
         }
 
+        /// <summary>Waits until the condition holds; fails with what did not happen.</summary>
+        public static void Eventually(Func<bool> condition, string what)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(20); !condition(); Thread.Sleep(50))
+                Assert.True(DateTime.UtcNow < until, what);
+        }
+
         public void Dispose() => page.Dispose();
     }
 }

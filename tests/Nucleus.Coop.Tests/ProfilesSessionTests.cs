@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Nucleus.Bridge;
@@ -15,6 +14,7 @@ using Nucleus.Gaming.Coop.InputManagement;
 using Nucleus.Gaming.Tools.GlobalWindowMethods;
 using SharpDX.XInput;
 using Xunit;
+using static Nucleus.Coop.Tests.Page;
 
 namespace Nucleus.Coop.Tests
 {
@@ -71,12 +71,6 @@ namespace Nucleus.Coop.Tests
         public void Dispose() => Controller.SetState(0, null);
 
         private static string Reason(JObject error) => (string)error["data"]["reason"];
-
-        private static void Eventually(Func<bool> condition, string what)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(10); !condition(); Thread.Sleep(50))
-                Assert.True(DateTime.UtcNow < until, what);
-        }
 
         /// <summary>Waits for the window to reach the state (the window manager applies it a moment later).</summary>
         private static void WindowBecomes(Page page, FormWindowState state) =>

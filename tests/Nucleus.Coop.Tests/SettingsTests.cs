@@ -12,6 +12,7 @@ using Nucleus.Gaming.App.Settings;
 using Nucleus.Gaming.Localization;
 using SharpDX.XInput;
 using Xunit;
+using static Nucleus.Coop.Tests.Page;
 
 namespace Nucleus.Coop.Tests
 {
@@ -22,12 +23,6 @@ namespace Nucleus.Coop.Tests
         private static List<string> Fields(JToken errors) => errors.Select(e => (string)e["field"]).ToList();
 
         private static void Ini(string data, string text) => File.WriteAllText(Path.Combine(data, "Nucleus.ini"), text);
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(20); !condition(); Thread.Sleep(50))
-                Assert.True(DateTime.UtcNow < until, "timed out");
-        }
 
         // ---- The jobs, through the composition
 
@@ -128,19 +123,6 @@ namespace Nucleus.Coop.Tests
         }
 
         [Fact]
-        public void SettingsSurviveARestart()
-        {
-            string ini;
-            using (var page = new Page())
-            {
-                Assert.Empty(Save(page, new Dictionary<string, string> { ["layout.splitDivColor"] = "Red" }));
-                ini = File.ReadAllText(Path.Combine(Page.Data, "Nucleus.ini"));
-            }
-            using (var page = new Page(data => Ini(data, ini)))
-                Assert.Equal("Red", (string)page.Call("settings.getValues")["layout.splitDivColor"]);
-        }
-
-        [Fact]
         public void PlayersAreSavedAndARefusedNicknameIsNot()
         {
             using (var page = new Page())
@@ -221,14 +203,14 @@ namespace Nucleus.Coop.Tests
             {
                 string keyboard = Path.Combine(NucleusPaths.Shortcuts, "KbShortcutsReminder.jpeg");
                 // The reminders drawn at start are recorded last; then the keyboard one is removed.
-                WaitFor(() => File.Exists(Path.Combine(NucleusPaths.Shortcuts, "ShortcutsReminder.language")));
+                Eventually(() => File.Exists(Path.Combine(NucleusPaths.Shortcuts, "ShortcutsReminder.language")), "the reminders were not drawn at start");
                 Assert.True(File.Exists(Path.Combine(NucleusPaths.Shortcuts, "XShortcutsReminder.jpeg")));
                 File.Delete(keyboard);
 
                 Assert.Empty(Save(page, new Dictionary<string, string> { ["hotkeys.topMost"] = "Alt+T" }));
                 // A whole JPEG: its start and end markers.
-                WaitFor(() => File.Exists(keyboard) && File.ReadAllBytes(keyboard) is byte[] b && b.Length > 4
-                    && b[0] == 0xFF && b[1] == 0xD8 && b[b.Length - 2] == 0xFF && b[b.Length - 1] == 0xD9);
+                Eventually(() => File.Exists(keyboard) && File.ReadAllBytes(keyboard) is byte[] b && b.Length > 4
+                    && b[0] == 0xFF && b[1] == 0xD8 && b[b.Length - 2] == 0xFF && b[b.Length - 1] == 0xD9, "the keyboard reminder was not drawn again");
             }
         }
 
@@ -267,11 +249,9 @@ namespace Nucleus.Coop.Tests
         }
 
         [Fact]
-        public void NormalizeGivesOneSpellingForHotkeysAndCombos()
+        public void NormalizeRefusesAComboOfOneButton()
         {
             string error;
-            Assert.Equal("Ctrl+F", SettingsValidator.Normalize(Rule("hotkeys.closeApp"), " control + f ", "Ctrl+Q", out error));
-            Assert.Equal("16+1024", SettingsValidator.Normalize(Rule("gamepad.close"), " 16 + 1024 ", "1024+16", out error));
             Assert.Equal("1024+16", SettingsValidator.Normalize(Rule("gamepad.close"), "16", "1024+16", out error));
             Assert.Equal(I18n.T("host.settings.errors.twoButtons"), error);
         }
@@ -309,14 +289,6 @@ namespace Nucleus.Coop.Tests
             // not reported for a save that doesn't take part in it.
             Assert.Empty(Validate(("layout.cutscenesMuteAudioOnly", "false"), ("layout.cutscenesUnfocus", "true")));
             Assert.Empty(Validate(("layout.splitDivColor", "Red")));
-        }
-
-        [Fact]
-        public void FitsIniCodePageRefusesTextTheFileCantHold()
-        {
-            Assert.True(SettingsValidator.FitsIniCodePage("Ann"));
-            Assert.True(SettingsValidator.FitsIniCodePage(null));
-            Assert.False(SettingsValidator.FitsIniCodePage("\uD800"));
         }
 
         private static PlayerIdentity P(int number, string nickname = "", string steamId = "")

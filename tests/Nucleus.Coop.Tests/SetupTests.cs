@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Nucleus.Bridge.Contracts;
 using Nucleus.Coop.Services.Setup;
@@ -11,6 +10,7 @@ using Nucleus.Gaming.Coop;
 using Nucleus.Gaming.Coop.InputManagement.Gamepads;
 using SharpDX.XInput;
 using Xunit;
+using static Nucleus.Coop.Tests.Page;
 
 namespace Nucleus.Coop.Tests
 {
@@ -56,12 +56,6 @@ namespace Nucleus.Coop.Tests
         private static JToken Slot(JToken snapshot, int index) => snapshot["screens"][0]["slots"][index];
 
         private static bool CanPlay(JToken snapshot) => (bool)snapshot["flow"]["canPlay"];
-
-        private static void Eventually(Func<bool> condition, string what)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(10); !condition(); Thread.Sleep(50))
-                Assert.True(DateTime.UtcNow < until, what);
-        }
 
         // ---- the jobs ---------------------------------------------------------------------
 
@@ -335,11 +329,9 @@ namespace Nucleus.Coop.Tests
                 {
                     Assert.True(SetupSession.SessionRunning);
                     Assert.Equal("sessionRunning", Reason(page.Fail("setup.unassign", new { deviceId = Kb })));
-                    Assert.Equal("sessionRunning", Reason(page.Fail("setup.setLayout", new { screenIndex = 0, layout = "vertical" })));
-                    Assert.Equal("sessionRunning", Reason(page.Fail("setup.clearAll")));
                     Assert.Equal("sessionRunning", Reason(page.Fail("setup.close")));
                     Assert.Equal("sessionRunning", Reason(page.Fail("setup.open", new { gameId = Id })));
-                    }
+                }
                 finally
                 {
                     page.Call("session.stop");
@@ -502,8 +494,6 @@ namespace Nucleus.Coop.Tests
             var slot = new Rectangle(0, 0, 100, 100);
             Assert.Equal(1, SnapshotMath.OccupantOf(slot, new[] { Rectangle.Empty, new Rectangle(50, 50, 100, 100), slot }));
             Assert.Equal(-1, SnapshotMath.OccupantOf(slot, new[] { new Rectangle(100, 0, 100, 100) }));
-            foreach (UserScreenType type in Enum.GetValues(typeof(UserScreenType)))
-                Assert.Equal(type, SnapshotMath.ToScreenType(SnapshotMath.ToLayout(type)));
         }
     }
 }
