@@ -162,8 +162,10 @@ namespace Nucleus.Gaming
                     HandlerInfo previous = Record(read.FileName);
                     GenericGameInfo old = previous?.GenericGameInfo;
                     GenericGameInfo game = read.GenericGameInfo;
+                    // A record whose file is gone does not hold its GUID.
                     if (game != null && Games.TryGetValue(game.GUID, out GenericGameInfo other)
-                        && !string.Equals(other.JsFileName, read.FileName, StringComparison.OrdinalIgnoreCase))
+                        && !string.Equals(other.JsFileName, read.FileName, StringComparison.OrdinalIgnoreCase)
+                        && File.Exists(Path.Combine(GetJsScriptsPath(), other.JsFileName)))
                     {
                         read.IsValid = false;
                         read.GenericGameInfo = game = null;

@@ -303,5 +303,21 @@ namespace Nucleus.Coop.Tests
                 Assert.Equal(5, (int)Summary(page, "two")["latestHandlerVersion"]);
             }
         }
+
+        [Fact]
+        public void UpdateReplacesAHandlerInstalledUnderAnotherFileName()
+        {
+            Publish("abc", 2, "alpha");
+            StartHub();
+            using (var page = new Page(data =>
+            {
+                InLibrary(("alpha", "abc", 1))(data);
+                File.Move(Path.Combine(data, "handlers", Name("alpha") + ".js"), Path.Combine(data, "handlers", "alpha.js"));
+            }))
+            {
+                page.Call("handlers.update", new { gameId = "alpha" });
+                Assert.Equal(2, (int)page.Call("library.list").Single(g => (string)g["id"] == "alpha")["handlerVersion"]);
+            }
+        }
     }
 }
