@@ -203,6 +203,8 @@ namespace Nucleus.Gaming
                 }
             }
 
+            // An entry bound again in the same scan (a renamed file) is not an orphan.
+            changes.Orphaned.RemoveAll(changes.Rebound.Contains);
             return changes;
         }
 

@@ -235,5 +235,19 @@ namespace Nucleus.Coop.Tests
             Assert.True(HubStatus.RequestedCheckDue(DateTime.MinValue, now));
             Assert.False(HubStatus.RequestedCheckDue(now.AddSeconds(-10), now));
         }
+
+        [Fact]
+        public void RenamingAHandlerFileKeepsItsGame()
+        {
+            var exe = Outside("beta.exe");
+            File.WriteAllText(exe, "");
+            using (var page = new Page(data => File.WriteAllText(Path.Combine(data, "handlers", "beta.js"), Script("beta", "Beta Game", "beta.exe"))))
+            {
+                page.Call("library.addGame", new { executablePath = exe });
+                File.Move(Path.Combine(Handlers, "beta.js"), Path.Combine(Handlers, "beta2.js"));
+                page.WaitForEvent("handlers.changed");
+                Assert.Equal("beta", (string)((JArray)page.Call("library.list")).Single()["id"]);
+            }
+        }
     }
 }
