@@ -1,6 +1,7 @@
 // Stand-in for the game engine's catalogue: the installed handlers (Games, GameInfos,
 // HandlerInfos), read from the *.js scripts of the handlers folder (see HandlerScripts), the
-// user's library (User, read from userprofile.json, which the program writes) and the folders
+// user's library (User, read from userprofile.json, which the program writes, and the stand-in too
+// when a game's user preferences change) and the folders
 // they live in. The matching of an executable is by file name, with the files a handler
 // requires or excludes beside it (RequiredFiles, ExcludedFiles).
 using System;
@@ -52,6 +53,12 @@ namespace Nucleus.Gaming
 
         /// <summary>The library file.</summary>
         public string GetUserProfilePath() => Path.Combine(Globals.DataFolder, "userprofile.json");
+
+        /// <summary>Writes the library file.</summary>
+        public void SaveUserProfile()
+        {
+            File.WriteAllText(GetUserProfilePath(), JsonConvert.SerializeObject(User, Formatting.Indented));
+        }
 
         /// <summary>The root of the per-game content folders.</summary>
         public string GetAppContentPath() => Path.Combine(Globals.DataFolder, "content");
@@ -198,6 +205,8 @@ namespace Nucleus.Gaming
                     foreach (UserGameInfo entry in User.Games.Where(g => string.Equals(g.GameGuid, game.GUID, StringComparison.OrdinalIgnoreCase)))
                     {
                         entry.Game = game;
+                        // The user's preferences of the game are kept with its library entry.
+                        game.MetaInfo = entry.MetaInfo = entry.MetaInfo ?? game.MetaInfo;
                         changes.Rebound.Add(entry);
                     }
                 }

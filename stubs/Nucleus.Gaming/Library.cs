@@ -1,10 +1,13 @@
 // Stand-in for the game engine's library and handler options: the user's games (UserProfile,
 // UserGameInfo) with each game's user preferences (GameMetaInfo), a handler's link to the hub
 // (Hub), its options (GameOption) and extra setup steps (CustomStep). Plain holders: values are
-// kept in memory and read back.
+// kept in memory and read back; a game's user preferences are also kept with its library entry in
+// the library file, written at each change.
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.CompilerServices;
+using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Nucleus.Gaming.Coop.Generic;
 
@@ -31,30 +34,59 @@ namespace Nucleus.Gaming.Coop
         [JsonIgnore]
         public Image Icon { get; set; }
 
+        /// <summary>The user's preferences for the game, saved with the entry; the handler takes them when bound.</summary>
+        public GameMetaInfo MetaInfo { get; set; }
+
         public void InitializeDefault(GenericGameInfo game, string exePath)
         {
             Game = game;
+            MetaInfo = game?.MetaInfo;
             GameGuid = game?.GUID;
             ExePath = exePath;
         }
     }
 
-    /// <summary>The user's preferences and statistics for one game.</summary>
+    /// <summary>The user's preferences and statistics for one game; each change is written to
+    /// the library file at once.</summary>
     public class GameMetaInfo
     {
-        public bool Favorite { get; set; }
-        public bool FirstLaunch { get; set; }
-        public bool CheckUpdate { get; set; } = true;
-        public bool DisableProfiles { get; set; }
-        public bool SaveProfile { get; set; }
-        public bool KeepSymLink { get; set; }
-        public bool UseApiIndex { get; set; }
-        public bool UseApiIndexForGuests { get; set; }
-        public bool ProfileAssignGamepadByButonPress { get; set; }
-        public string SteamLanguage { get; set; }
-        public string IconPath { get; set; }
-        public string TotalPlayTimeRaw { get; set; }
-        public string LastPlayedAtRaw { get; set; }
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private bool reading;
+
+        public bool Favorite { get => Get<bool>(); set => Set(value); }
+        public bool FirstLaunch { get => Get<bool>(); set => Set(value); }
+        public bool CheckUpdate { get => Get(true); set => Set(value); }
+        public bool DisableProfiles { get => Get<bool>(); set => Set(value); }
+        public bool SaveProfile { get => Get<bool>(); set => Set(value); }
+        public bool KeepSymLink { get => Get<bool>(); set => Set(value); }
+        public bool UseApiIndex { get => Get<bool>(); set => Set(value); }
+        public bool UseApiIndexForGuests { get => Get<bool>(); set => Set(value); }
+        public bool ProfileAssignGamepadByButonPress { get => Get<bool>(); set => Set(value); }
+        public string SteamLanguage { get => Get<string>(); set => Set(value); }
+        public string IconPath { get => Get<string>(); set => Set(value); }
+        public string TotalPlayTimeRaw { get => Get<string>(); set => Set(value); }
+        public string LastPlayedAtRaw { get => Get<string>(); set => Set(value); }
+
+        private T Get<T>(T unset = default(T), [CallerMemberName] string name = null)
+        {
+            return values.TryGetValue(name, out object value) ? (T)value : unset;
+        }
+
+        /// <summary>Keeps a value and writes the library, except while the library file is read.</summary>
+        private void Set(object value, [CallerMemberName] string name = null)
+        {
+            values[name] = value;
+            if (!reading)
+            {
+                GameManager.Instance?.SaveUserProfile();
+            }
+        }
+
+        [OnDeserializing]
+        private void OnReading(StreamingContext context) => reading = true;
+
+        [OnDeserialized]
+        private void OnRead(StreamingContext context) => reading = false;
     }
 
     /// <summary>An option a handler declares for the setup screen.</summary>

@@ -460,5 +460,22 @@ namespace Nucleus.Coop.Tests
             Assert.Equal(new[] { 40, 40, 99, 100 }, events.Sent.Select(e => e.Percent));
             Assert.Equal(3, events.Sent.Last().Found);
         }
+
+        [Fact]
+        public void TheGamesUserStateSurvivesARestart()
+        {
+            string saved;
+            using (var page = WithGame())
+            {
+                page.Call("library.setFavorite", new { gameId = Id, favorite = true });
+                page.Call("library.runMenuAction", new { gameId = Id, itemId = "keepInstancesFolder" });
+                saved = Saved;
+            }
+            using (var page = WithGame(prepare: data => File.WriteAllText(Path.Combine(data, "userprofile.json"), saved)))
+            {
+                Assert.True((bool)page.Call("library.get", new { gameId = Id })["summary"]["favorite"]);
+                Assert.True((bool)MenuItem(page, "keepInstancesFolder")["checked"]);
+            }
+        }
     }
 }
