@@ -1,11 +1,13 @@
 // Stand-in for the game engine's display helpers: the display modes of a monitor
 // (MonitorsDpiScaling) and the named colours of the split-screen divider (BackgroundColors).
-// The stand-in reads no display, so a monitor has no mode; the colours are the names the program's
-// settings offer for the divider.
+// A monitor's only mode is its screen's current one (Screen.AllScreens, by device name); the colours
+// are the names the program's settings offer for the divider.
 // It also declares the two engine namespaces that the program imports without naming a type in
 // them (Nucleus.Gaming.App.Game, Nucleus.Gaming.Device), so that those imports resolve.
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
 
 namespace Nucleus.Gaming.Tools.MonitorsDpiScaling
 {
@@ -21,7 +23,15 @@ namespace Nucleus.Gaming.Tools.MonitorsDpiScaling
         /// <summary>Reads a monitor's display mode by number; false past the last mode.</summary>
         public static bool EnumDisplaySettings(string deviceName, int modeNum, ref DEVMODE devMode)
         {
-            return false;
+            Screen screen = Screen.AllScreens.FirstOrDefault(s => s.DeviceName == deviceName);
+            if (modeNum != 0 || screen == null)
+            {
+                return false;
+            }
+
+            devMode.dmPelsWidth = screen.Bounds.Width;
+            devMode.dmPelsHeight = screen.Bounds.Height;
+            return true;
         }
     }
 }

@@ -422,5 +422,21 @@ namespace Nucleus.Coop.Tests
             Assert.Equal("9999+4096", GamepadComboCapture.Capture(pad, 2, CancellationToken.None, TimeSpan.Zero, TimeSpan.FromSeconds(10)));
             Assert.Throws<TimeoutException>(() => GamepadComboCapture.Capture(new ScriptedPad((0, 0, 0)), 1, CancellationToken.None, TimeSpan.Zero, TimeSpan.FromMilliseconds(50)));
         }
+
+        [Fact]
+        public void TheMergerResolutionIsOneOfTheScreensModes()
+        {
+            var bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+            var current = bounds.Width + "X" + bounds.Height;
+            // Another value is stored, so the screen's mode is offered only from the screens' modes.
+            using (var page = new Page(data => Ini(data, "[Layouts]\nWindowsMergerRes=1X1\n")))
+            {
+                var field = page.Call("settings.getSchema")["sections"].SelectMany(s => s["fields"]).Single(f => (string)f["key"] == "layout.mergerResolution");
+                Assert.Contains(current, field["choices"].Select(c => (string)c["value"]));
+                Assert.Empty(Save(page, new Dictionary<string, string> { ["layout.mergerResolution"] = current }));
+                Assert.Equal(current, (string)page.Call("settings.getValues")["layout.mergerResolution"]);
+                Assert.Equal(new[] { "layout.mergerResolution" }, Fields(Save(page, new Dictionary<string, string> { ["layout.mergerResolution"] = "2X2" })));
+            }
+        }
     }
 }
