@@ -2,7 +2,8 @@
 // composition the way Program does (WebView2 can't start on this machine, so the window shows its
 // "unavailable" line), then plays the page's part: each line of its input is a JSON-RPC message,
 // handed to the window's BridgeHost on the window's thread as WebView2Transport does, and every
-// response and every event goes out as one line. It ends at the end of its input.
+// response and every event goes out as one line. It ends at the end of its input. A line
+// "#pad <slot> [buttons]" or "#unpad <slot>" plays a gamepad's part through the XInput stand-in instead.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Nucleus.Coop;
+using SharpDX.XInput;
 
 namespace Nucleus.PageStandIn
 {
@@ -102,7 +104,19 @@ namespace Nucleus.PageStandIn
                 string line;
                 while ((line = Console.In.ReadLine()) != null)
                 {
-                    if (line.Trim().Length > 0)
+                    string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (words.Length > 1 && (words[0] == "#pad" || words[0] == "#unpad"))
+                    {
+                        // The pad is connected with those buttons held, or pulled out. The line waits
+                        // a second before, so the requests above it are under way (a combo capture
+                        // has seen the pad released), and after, so the setup's device poll (every
+                        // 500 ms) has seen it before the next line.
+                        Thread.Sleep(1000);
+                        Controller.SetState(int.Parse(words[1]), words[0] == "#unpad" ? (State?)null
+                            : new State { Gamepad = new Gamepad { Buttons = words.Length > 2 ? ushort.Parse(words[2]) : (ushort)0 } });
+                        Thread.Sleep(1000);
+                    }
+                    else if (line.Trim().Length > 0)
                         pending.Add(page.SendAsync(line));
                 }
                 Task.WaitAll(pending.ToArray());
