@@ -179,7 +179,7 @@ namespace Nucleus.Coop.Tests
         [Fact]
         public void SaveSettingsWritesTheProfileOrRefuses()
         {
-            using (var page = WithGame("", Profile("Duo", null, Player(0, "Ann"))))
+            using (var page = WithGame("", Profile("Duo", null, Player(0, "Ann"), Player(1, "Bob"))))
             {
                 Open(page);
                 Assert.Empty(Save(page, s => { s["title"] = "Trio"; s["customLayoutHorizontalLines"] = 2; s["customLayoutMaxPlayers"] = 3; s["slots"][0]["nickname"] = "Cat"; }));
@@ -190,6 +190,9 @@ namespace Nucleus.Coop.Tests
                 Assert.Equal(new[] { "customLayoutMaxPlayers" }, Save(page, s => { s["title"] = "Quartet"; s["customLayoutMaxPlayers"] = 4; }));
                 Assert.Equal("Trio", (string)Saved(1)["Title"]);
                 Assert.Equal("Trio", (string)page.Call("profiles.getSettings")["title"]);
+                // A null slot keeps its stored values while the one after it is saved.
+                Assert.Empty(Save(page, s => { s["slots"][0] = null; s["slots"][1]["nickname"] = "Dan"; }));
+                Assert.Equal("Cat Dan", string.Join(" ", Saved(1)["Data"].Select(p => p["Nickname"])));
             }
         }
 

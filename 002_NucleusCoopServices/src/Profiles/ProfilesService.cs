@@ -311,7 +311,7 @@ namespace Nucleus.Coop.Services.Profiles
             }
 
             // Only an unknown selection earns a rescan; every slot then gets validated.
-            if (slotsIn.Take(8).Any(s => !string.IsNullOrEmpty(s.AudioDevice) && !session.Audio.IsKnown(s.AudioDevice)))
+            if (slotsIn.Take(8).Any(s => !string.IsNullOrEmpty(s?.AudioDevice) && !session.Audio.IsKnown(s.AudioDevice)))
             {
                 session.Audio.Refresh();
             }
@@ -321,7 +321,7 @@ namespace Nucleus.Coop.Services.Profiles
             for (int i = 0; i < 8; i++)
             {
                 string key = "AudioInstance" + (i + 1);
-                string claimed = i < slotsIn.Count && !string.IsNullOrEmpty(slotsIn[i].AudioDevice)
+                string claimed = i < slotsIn.Count && !string.IsNullOrEmpty(slotsIn[i]?.AudioDevice)
                     ? slotsIn[i].AudioDevice
                     : current.AudioInstances.TryGetValue(key, out string existing) ? existing : "Default";
                 if (i < slotsIn.Count && !session.Audio.IsKnown(claimed))
