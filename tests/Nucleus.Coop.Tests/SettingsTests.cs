@@ -147,6 +147,9 @@ namespace Nucleus.Coop.Tests
             {
                 Assert.Empty(page.Call("settings.setPlayers", new { players = new[] { new { number = 1, nickname = " Ann " } } }));
                 Assert.Equal(new[] { "players" }, page.WaitForEvent("settings.changed")["keys"].Select(k => (string)k));
+                // A request without a list is refused and announces nothing.
+                Assert.Equal(-32602, (int)page.Fail("settings.setPlayers", new { })["code"]);
+                Assert.Single(page.Events("settings.changed"));
 
                 var errors = page.Call("settings.setPlayers", new { players = new[] { new { number = 2, nickname = "Bob/2" } } });
                 Assert.Equal("nickname", (string)errors.Single()["field"]);

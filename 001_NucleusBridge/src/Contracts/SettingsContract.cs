@@ -147,7 +147,7 @@ public sealed class SettingsChanged
 /// <summary>The players' nicknames and Steam ids.</summary>
 public sealed class PlayerIdentities
 {
-    public List<PlayerIdentity> Players { get; set; } = new();
+    public List<PlayerIdentity> Players { get; set; }
 
     /// <summary>Nicknames used before, offered for reuse.</summary>
     public List<string> NicknameHistory { get; set; } = new();
