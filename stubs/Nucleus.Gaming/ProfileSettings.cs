@@ -37,11 +37,13 @@ namespace Nucleus.Gaming.Coop
         public static void ResetProfileSettings()
         {
             Title = Notes = MergerResolution = "";
-            UseNicknames = AutoDesktopScaling = SplitDiv = HideDesktopOnly = false;
+            UseNicknames = AutoDesktopScaling = SplitDiv = HideDesktopOnly = AudioCustomSettings = false;
             Cts_KeepAspectRatio = Cts_MuteAudioOnly = Cts_Unfocus = StopUINav = EnableWindowsMerger = EnableLosslessHook = false;
+            AudioDefaultSettings = true;
+            AudioInstances = new Dictionary<string, string>();
             SplitDivColor = "Black";
             Network = "Automatic";
-            CustomLayout_Max = WindowsSetupTiming = PauseBetweenInstanceLaunch = 0;
+            CustomLayout_Hor = CustomLayout_Ver = CustomLayout_Max = WindowsSetupTiming = PauseBetweenInstanceLaunch = 0;
         }
 
         /// <summary>Writes the settings and the players' values into the loaded profile's file;

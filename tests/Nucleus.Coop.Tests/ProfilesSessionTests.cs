@@ -524,5 +524,25 @@ namespace Nucleus.Coop.Tests
             Assert.Equal(BridgeErrorKind.Internal, InstanceRestart.Refusal("engine said no").Kind);
             Assert.False(InstanceRestart.Crashed(InstanceRestart.Stage(InstanceStage.Exited, true), true));
         }
+
+        [Fact]
+        public void AFreshSetupStartsFromTheSettingsOfANewProfile()
+        {
+            using (var page = WithGame("", Profile("Grid", JObject.FromObject(new { CustomLayout_Hor = 2, CustomLayout_Ver = 1 }), Player(0, "Ann"))))
+            {
+                Open(page).Call("profiles.unload");
+                var s = page.Call("profiles.getSettings");
+                Assert.Equal("0 0", s["customLayoutHorizontalLines"] + " " + s["customLayoutVerticalLines"]);
+                page.Call("setup.join", new { deviceId = Kb });
+                page.Call("setup.setPlayerAudio", new { playerId = Kb, audioDeviceId = "" });
+                page.Call("setup.close");
+                // The next setup plays with the default audio, and saves it so.
+                Open(page, load: false).Call("setup.setSaveProfileOnLaunch", new { enabled = true });
+                InSession(page, _ => { });
+                var audio = Saved(2)["AudioSettings"];
+                Assert.False((bool)audio["Custom"]);
+                Assert.Empty(audio["Instances"]);
+            }
+        }
     }
 }
