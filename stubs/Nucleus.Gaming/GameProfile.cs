@@ -178,6 +178,11 @@ namespace Nucleus.Gaming.Coop
         {
             Saved = false;
             // The session's profile holds its players: the devices given a place, in order.
+            for (int i = 0; i < AssignedDevices.Count; i++)
+            {
+                AssignedDevices[i].PlayerID = i;
+            }
+
             I_GameHandler = new GenericGameHandler(Game, new GameProfile { DevicesList = AssignedDevices.ToList(), Options = Instance.Options }, onEnded);
             if (Game.MetaInfo.SaveProfile && !Game.MetaInfo.DisableProfiles && !App_Misc.DisableGameProfiles)
             {

@@ -544,5 +544,23 @@ namespace Nucleus.Coop.Tests
                 Assert.Empty(audio["Instances"]);
             }
         }
+
+        [Fact]
+        public void SessionPlayersAreNumberedInOrder()
+        {
+            Controller.SetState(0, new State { Gamepad = new Gamepad { Buttons = 0x1000 } });
+            using (var page = WithGame())
+            {
+                Open(page, load: false).Call("setup.join", new { deviceId = "xinput:0" });
+                InSession(page, _ =>
+                {
+                    // The engine restarts the instance of player 2 (its player id 1), and only that one shows it.
+                    GlobalWindowMethods.RestartingPlayerId = 1;
+                    var stages = page.Call("session.get")["instances"].Select(i => (string)i["stage"]).ToList();
+                    GlobalWindowMethods.RestartingPlayerId = -1;
+                    Assert.Equal(new[] { false, true }, stages.Select(stage => stage == "restarting"));
+                });
+            }
+        }
     }
 }
