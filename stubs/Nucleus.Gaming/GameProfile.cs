@@ -183,12 +183,13 @@ namespace Nucleus.Gaming.Coop
                 AssignedDevices[i].PlayerID = i;
             }
 
-            I_GameHandler = new GenericGameHandler(Game, new GameProfile { DevicesList = AssignedDevices.ToList(), Options = Instance.Options }, onEnded);
             if (Game.MetaInfo.SaveProfile && !Game.MetaInfo.DisableProfiles && !App_Misc.DisableGameProfiles)
             {
                 SaveProfile();
             }
 
+            // The handler runs only once the launch got past what can fail.
+            I_GameHandler = new GenericGameHandler(Game, new GameProfile { DevicesList = AssignedDevices.ToList(), Options = Instance.Options }, onEnded);
             Saved = true;
         }
 

@@ -562,5 +562,22 @@ namespace Nucleus.Coop.Tests
                 });
             }
         }
+
+        [Fact]
+        public void AFailedLaunchLeavesNoHandlerRunning()
+        {
+            using (var page = WithGame())
+            {
+                // The game's profiles folder is a file, so the launch can't save the profile.
+                Directory.Delete(Path.GetDirectoryName(ProfileFile(1)));
+                File.WriteAllText(Path.GetDirectoryName(ProfileFile(1)), "");
+                Open(page, load: false).Call("setup.setSaveProfileOnLaunch", new { enabled = true });
+                page.Call("setup.join", new { deviceId = Kb });
+                Assert.Equal("launchFailed", Reason(page.Fail("session.play")));
+                // Hot reload applies a handler change again.
+                File.WriteAllText(Path.Combine(Page.Data, "handlers", "other.js"), "Game.GUID = \"other\"; Game.GameName = \"Other\";");
+                Assert.Equal("other", (string)page.WaitForEvent("handlers.changed")["gameIds"].Single());
+            }
+        }
     }
 }
