@@ -23,6 +23,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Nucleus.Gaming.App.Settings;
+using Nucleus.Gaming.Cache;
 using Nucleus.Gaming.Managers;
 using SharpDX.XInput;
 
@@ -177,10 +178,12 @@ namespace Nucleus.Gaming.Coop
         public static void InitializeHandlerStartup(Action onEnded)
         {
             Saved = false;
-            // The session's profile holds its players: the devices given a place, in order.
+            // The session's profile holds its players: the devices given a place, in order, each
+            // with the identity of its place.
             for (int i = 0; i < AssignedDevices.Count; i++)
             {
                 AssignedDevices[i].PlayerID = i;
+                AssignedDevices[i].TakeIdentityOf(i);
             }
 
             if (Game.MetaInfo.SaveProfile && !Game.MetaInfo.DisableProfiles && !App_Misc.DisableGameProfiles)
@@ -297,6 +300,14 @@ namespace Nucleus.Gaming.Coop
         // the running instance
         public ProcessData ProcessData { get; set; }
         public int ProcessID { get; set; }
+
+        /// <summary>Takes the nickname and Steam ID kept for the player of that place (0 is the
+        /// first); one not kept leaves the player's own.</summary>
+        internal void TakeIdentityOf(int place)
+        {
+            Nickname = PlayersIdentityCache.GetNicknameAt(place) ?? Nickname;
+            SteamID = long.TryParse(PlayersIdentityCache.GetSteamIdAt(place), out long id) ? id : SteamID;
+        }
     }
 
     /// <summary>The process and window state of one running instance.</summary>

@@ -312,7 +312,8 @@ namespace Nucleus.Gaming.Controls.SetupScreen
             return max > 0 && Players.Count >= max ? "full" : null;
         }
 
-        /// <summary>Makes the device a player covering the area; a guest leaves its host.</summary>
+        /// <summary>Makes the device a player covering the area, a new one with the identity of its
+        /// place; a guest leaves its host.</summary>
         private static string Place(PlayerInfo device, int screenIndex, Rectangle area)
         {
             string refusal = CannotJoin(device) ?? (Taken(area, device) ? "slotOccupied" : null);
@@ -325,6 +326,7 @@ namespace Nucleus.Gaming.Controls.SetupScreen
             if (!Players.Contains(device))
             {
                 Players.Add(device);
+                device.TakeIdentityOf(Players.Count - 1);
             }
 
             device.ScreenIndex = screenIndex;

@@ -579,5 +579,24 @@ namespace Nucleus.Coop.Tests
                 Assert.Equal("other", (string)page.WaitForEvent("handlers.changed")["gameIds"].Single());
             }
         }
+
+        [Fact]
+        public void PlayersTakeTheIdentityOfTheirPlace()
+        {
+            Controller.SetState(0, new State { Gamepad = new Gamepad { Buttons = 0x1000 } });
+            using (var page = WithGame())
+            {
+                page.Call("settings.setPlayers", new { players = new[] { new { number = 1, nickname = "Ann" } } });
+                Open(page, load: false).Call("setup.setSaveProfileOnLaunch", new { enabled = true });
+                page.Call("setup.join", new { deviceId = Kb });
+                page.Call("setup.join", new { deviceId = "xinput:0" });
+                var s = page.Call("setup.setPlayerIdentity", new { playerId = "xinput:0", nickname = "Bob", steamId = "76561198000000042" });
+                Assert.Equal("Ann Bob 76561198000000042", string.Join(" ", s["players"][0]["nickname"], s["players"][1]["nickname"], s["players"][1]["steamId"]));
+                // A nickname set once the player is placed reaches it at launch.
+                page.Call("settings.setPlayers", new { players = new[] { new { number = 1, nickname = "Cat" } } });
+                InSession(page, _ => Assert.Equal(new[] { "Cat", "Bob" }, page.Call("session.get")["instances"].Select(i => (string)i["nickname"])));
+                Assert.Equal(new[] { "Cat", "Bob" }, Saved(1)["Data"].Select(p => (string)p["Nickname"]));
+            }
+        }
     }
 }

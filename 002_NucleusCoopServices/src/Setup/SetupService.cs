@@ -250,9 +250,9 @@ namespace Nucleus.Coop.Services.Setup
                 PlayersIdentityCache.SetSteamIdAt(index, steamId.Length == 0 ? null : steamId);
                 PlayersIdentityCache.BackupSteamIds();
             }
-            if (index < GameProfile.ProfilePlayersList.Count)                        // mirror onto the in-memory player
+            // mirror onto the placed player
             {
-                var p = GameProfile.ProfilePlayersList[index];
+                var p = player;
                 if (nickname != null) p.Nickname = nickname;
                 // When the cached value doesn't parse, for example after a clear left null, the
                 // player keeps its previous SteamID.
