@@ -512,5 +512,79 @@ namespace Nucleus.Coop.Tests
             Assert.Equal(BridgeErrorKind.Internal, InstanceRestart.Refusal("engine said no").Kind);
             Assert.False(InstanceRestart.Crashed(InstanceRestart.Stage(InstanceStage.Exited, true), true));
         }
+
+        [Fact]
+        public void AFreshSetupStartsFromTheSettingsOfANewProfile()
+        {
+            using (var page = WithGame("", Profile("Grid", JObject.FromObject(new { CustomLayout_Hor = 2, CustomLayout_Ver = 1 }), Player(0, "Ann"))))
+            {
+                Open(page).Call("profiles.unload");
+                var s = page.Call("profiles.getSettings");
+                Assert.Equal("0 0", s["customLayoutHorizontalLines"] + " " + s["customLayoutVerticalLines"]);
+                page.Call("setup.join", new { deviceId = Kb });
+                page.Call("setup.setPlayerAudio", new { playerId = Kb, audioDeviceId = "" });
+                page.Call("setup.close");
+                // The next setup plays with the default audio, and saves it so.
+                Open(page, load: false).Call("setup.setSaveProfileOnLaunch", new { enabled = true });
+                InSession(page, _ => { });
+                var audio = Saved(2)["AudioSettings"];
+                Assert.False((bool)audio["Custom"]);
+                Assert.Empty(audio["Instances"]);
+            }
+        }
+
+        [Fact]
+        public void SessionPlayersAreNumberedInOrder()
+        {
+            Controller.SetState(0, new State { Gamepad = new Gamepad { Buttons = 0x1000 } });
+            using (var page = WithGame())
+            {
+                Open(page, load: false).Call("setup.join", new { deviceId = "xinput:0" });
+                InSession(page, _ =>
+                {
+                    // The engine restarts the instance of player 2 (its player id 1), and only that one shows it.
+                    GlobalWindowMethods.RestartingPlayerId = 1;
+                    var stages = page.Call("session.get")["instances"].Select(i => (string)i["stage"]).ToList();
+                    GlobalWindowMethods.RestartingPlayerId = -1;
+                    Assert.Equal(new[] { false, true }, stages.Select(stage => stage == "restarting"));
+                });
+            }
+        }
+
+        [Fact]
+        public void AFailedLaunchLeavesNoHandlerRunning()
+        {
+            using (var page = WithGame())
+            {
+                // The game's profiles folder is a file, so the launch can't save the profile.
+                Directory.Delete(Path.GetDirectoryName(ProfileFile(1)));
+                File.WriteAllText(Path.GetDirectoryName(ProfileFile(1)), "");
+                Open(page, load: false).Call("setup.setSaveProfileOnLaunch", new { enabled = true });
+                page.Call("setup.join", new { deviceId = Kb });
+                Assert.Equal("launchFailed", Reason(page.Fail("session.play")));
+                // Hot reload applies a handler change again.
+                File.WriteAllText(Path.Combine(Page.Data, "handlers", "other.js"), "Game.GUID = \"other\"; Game.GameName = \"Other\";");
+                Assert.Equal("other", (string)page.WaitForEvent("handlers.changed")["gameIds"].Single());
+            }
+        }
+
+        [Fact]
+        public void PlayersTakeTheIdentityOfTheirPlace()
+        {
+            Controller.SetState(0, new State { Gamepad = new Gamepad { Buttons = 0x1000 } });
+            using (var page = WithGame())
+            {
+                page.Call("settings.setPlayers", new { players = new[] { new { number = 1, nickname = "Ann" } } });
+                Open(page, load: false).Call("setup.setSaveProfileOnLaunch", new { enabled = true });
+                page.Call("setup.join", new { deviceId = Kb });
+                page.Call("setup.join", new { deviceId = "xinput:0" });
+                var s = page.Call("setup.setPlayerIdentity", new { playerId = "xinput:0", nickname = "Bob", steamId = "76561198000000042" });
+                Assert.Equal("Ann Bob 76561198000000042", string.Join(" ", s["players"][0]["nickname"], s["players"][1]["nickname"], s["players"][1]["steamId"]));
+                // A nickname set once the player is placed reaches it at launch.
+                page.Call("settings.setPlayers", new { players = new[] { new { number = 1, nickname = "Cat" } } });
+                InSession(page, _ => Assert.Equal(new[] { "Cat", "Bob" }, page.Call("session.get")["instances"].Select(i => (string)i["nickname"])));
+                Assert.Equal(new[] { "Cat", "Bob" }, Saved(1)["Data"].Select(p => (string)p["Nickname"]));
+            }
+        }
     }
 }
