@@ -251,13 +251,11 @@ namespace Nucleus.Coop.Services.Setup
                 PlayersIdentityCache.BackupSteamIds();
             }
             // mirror onto the placed player
-            {
-                var p = player;
-                if (nickname != null) p.Nickname = nickname;
-                // When the cached value doesn't parse, for example after a clear left null, the
-                // player keeps its previous SteamID.
-                if (steamId != null) p.SteamID = long.TryParse(PlayersIdentityCache.GetSteamIdAt(index), out var n) ? n : p.SteamID;
-            }
+            var p = player;
+            if (nickname != null) p.Nickname = nickname;
+            // When the cached value doesn't parse, for example after a clear left null, the
+            // player keeps its previous SteamID.
+            if (steamId != null) p.SteamID = long.TryParse(PlayersIdentityCache.GetSteamIdAt(index), out var n) ? n : p.SteamID;
             return session.CommitCommand();
         }
 
