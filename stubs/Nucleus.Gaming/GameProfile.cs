@@ -178,12 +178,12 @@ namespace Nucleus.Gaming.Coop
         public static void InitializeHandlerStartup(Action onEnded)
         {
             Saved = false;
-            // The session's profile holds its players: the devices given a place, in order, each
-            // with the identity of its place.
+            // The session's profile holds its players: the devices given a place, in order. With
+            // no profile loaded, each takes the identity of its place.
             for (int i = 0; i < AssignedDevices.Count; i++)
             {
                 AssignedDevices[i].PlayerID = i;
-                AssignedDevices[i].TakeIdentityOf(i);
+                if (!Loaded) AssignedDevices[i].TakeIdentityOf(i);
             }
 
             if (Game.MetaInfo.SaveProfile && !Game.MetaInfo.DisableProfiles && !App_Misc.DisableGameProfiles)

@@ -381,7 +381,8 @@ namespace Nucleus.Gaming.Controls.SetupScreen
 
         /// <summary>Brings <see cref="GameProfile.DevicesList"/> up to date with the devices found:
         /// the ones already listed stay as they are, new ones are added, and a pad no longer
-        /// connected goes unless it is assigned. A pad with a button down counts as used.</summary>
+        /// connected goes unless it is assigned or the guest of an assigned player. A pad with a
+        /// button down counts as used.</summary>
         public static void UpdateDevices()
         {
             List<PlayerInfo> devices = GameProfile.Instance.DevicesList;
@@ -396,7 +397,7 @@ namespace Nucleus.Gaming.Controls.SetupScreen
                 PlayerInfo device = devices.FirstOrDefault(d => d.InputType == InputType.XInput && d.GamepadId == slot);
                 if (!pad.GetState(out var state))
                 {
-                    if (device != null && !GameProfile.AssignedDevices.Contains(device))
+                    if (device != null && !GameProfile.AssignedDevices.Contains(device) && !GameProfile.AssignedDevices.Any(p => p.InstanceGuests.Contains(device)))
                     {
                         devices.Remove(device);
                     }

@@ -584,6 +584,15 @@ namespace Nucleus.Coop.Tests
                 page.Call("settings.setPlayers", new { players = new[] { new { number = 1, nickname = "Cat" } } });
                 InSession(page, _ => Assert.Equal(new[] { "Cat", "Bob" }, page.Call("session.get")["instances"].Select(i => (string)i["nickname"])));
                 Assert.Equal(new[] { "Cat", "Bob" }, Saved(1)["Data"].Select(p => (string)p["Nickname"]));
+                // With that profile loaded, its players keep its identities, and one set in the
+                // setup reaches the session and the profile.
+                page.Call("settings.setPlayers", new { players = new[] { new { number = 1, nickname = "Eve" } } });
+                Open(page).Call("setup.join", new { deviceId = Kb });
+                page.Call("setup.join", new { deviceId = "xinput:0" });
+                s = page.Call("setup.setPlayerIdentity", new { playerId = "xinput:0", nickname = "Dan", steamId = "76561198000000043" });
+                Assert.Equal("Dan 76561198000000043", string.Join(" ", s["players"][1]["nickname"], s["players"][1]["steamId"]));
+                InSession(page, _ => Assert.Equal(new[] { "Cat", "Dan" }, page.Call("session.get")["instances"].Select(i => (string)i["nickname"])));
+                Assert.Equal(new[] { "Cat", "Dan", "76561198000000043" }, Saved(1)["Data"].Select(p => (string)p["Nickname"]).Append((string)Saved(1)["Data"][1]["SteamID"]));
             }
         }
     }

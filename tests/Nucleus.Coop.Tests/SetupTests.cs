@@ -147,6 +147,11 @@ namespace Nucleus.Coop.Tests
                 Assert.Equal("xinput:0", (string)s["devices"].Single(d => (string)d["id"] == "xinput:1")["guestOfPlayerId"]);
                 s = page.Call("setup.removeGuest", new { deviceId = "xinput:1" });
                 Assert.Empty(s["players"].Single()["guestDeviceIds"]);
+                // A guest's pad pulled out stays the guest, so it can still be removed.
+                page.Call("setup.addGuest", new { playerId = "xinput:0", deviceId = "xinput:1" });
+                Controller.SetState(1, null);
+                page.Call("setup.refreshDevices");
+                Assert.Empty(page.Call("setup.removeGuest", new { deviceId = "xinput:1" })["players"].Single()["guestDeviceIds"]);
             }
         }
 

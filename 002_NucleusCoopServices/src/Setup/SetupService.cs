@@ -250,12 +250,16 @@ namespace Nucleus.Coop.Services.Setup
                 PlayersIdentityCache.SetSteamIdAt(index, steamId.Length == 0 ? null : steamId);
                 PlayersIdentityCache.BackupSteamIds();
             }
-            // mirror onto the placed player
-            var p = player;
-            if (nickname != null) p.Nickname = nickname;
-            // When the cached value doesn't parse, for example after a clear left null, the
-            // player keeps its previous SteamID.
-            if (steamId != null) p.SteamID = long.TryParse(PlayersIdentityCache.GetSteamIdAt(index), out var n) ? n : p.SteamID;
+            if (index < GameProfile.ProfilePlayersList.Count)                        // mirror onto the in-memory player
+            {
+                var p = GameProfile.ProfilePlayersList[index];
+                if (nickname != null) p.Nickname = nickname;
+                // When the cached value doesn't parse, for example after a clear left null, the
+                // player keeps its previous SteamID.
+                if (steamId != null) p.SteamID = long.TryParse(PlayersIdentityCache.GetSteamIdAt(index), out var n) ? n : p.SteamID;
+            }
+            if (nickname != null) player.Nickname = nickname;
+            if (steamId != null) player.SteamID = long.TryParse(PlayersIdentityCache.GetSteamIdAt(index), out var id) ? id : player.SteamID;
             return session.CommitCommand();
         }
 
