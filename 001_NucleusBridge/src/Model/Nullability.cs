@@ -31,9 +31,16 @@ internal static class Nullability
         return Walk(type, flags, ref index);
     }
 
-    /// <summary>Reads a member's states in preorder. A nullable value type consumes no flag, a reference type consumes one.</summary>
+    /// <summary>Reads a member's states in preorder. A nullable value type consumes no flag, a reference type or generic value type consumes one.</summary>
     private static NullabilityNode Walk(Type type, Flags flags, ref int index)
     {
+        // A ref, out or in parameter consumes no flag: it reads as the type it refers to.
+        if (type.IsByRef)
+        {
+            var referred = Walk(type.GetElementType()!, flags, ref index);
+            return new NullabilityNode(type, referred.State, referred.Children);
+        }
+
         // For T? the node records the underlying type marked Nullable, so mappers see int rather
         // than Nullable<int> and check State for nullability.
         var underlying = Nullable.GetUnderlyingType(type);
@@ -43,7 +50,12 @@ internal static class Nullability
             return new NullabilityNode(underlying, NullState.Nullable, inner.Children);
         }
 
-        var state = type.IsValueType ? NullState.NotNull : flags.StateAt(index++);
+        var state = type.IsValueType ? NullState.NotNull : flags.StateAt(index);
+        // A generic value type such as a tuple has a flag slot of its own, though it is never null.
+        if (!type.IsValueType || type.IsGenericType)
+        {
+            index++;
+        }
         // Children follow in preorder after the parent. For example, List<string?> with flags [1,
         // 2] gives a not-null list (index 0) of nullable strings (index 1).
         var childTypes = type.IsArray ? [type.GetElementType()!] : type.GetGenericArguments();
