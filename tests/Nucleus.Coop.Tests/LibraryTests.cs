@@ -199,6 +199,12 @@ namespace Nucleus.Coop.Tests
                 Assert.False(File.Exists(Path.Combine(Page.Data, "gui", "covers", "my-game.jpeg")));
                 Eventually(() => !Saved.Contains(Id), "the removal was not saved");
                 Assert.Equal(-32002, (int)page.Fail("library.remove", new { gameId = Id })["code"]);
+
+                // A game with no cover of its own leaves a cover whose name merely holds its id.
+                page.Call("library.addGame", new { executablePath = GameExe });
+                var other = Exe(Page.Data, "../gui/covers/my-game-2.jpeg");
+                page.Call("library.remove", new { gameId = Id });
+                Assert.True(File.Exists(other));
             }
         }
 

@@ -46,10 +46,11 @@ namespace Nucleus.Coop.Services.Library
                     return null;
                 }
 
-                // Any image whose file name merely contains the id, ignoring case, counts. When
-                // several match, the first in enumeration order wins.
+                // Any image named for the id, ignoring case and extension, counts; a name that
+                // merely contains the id can be another game's. When several match, the first in
+                // enumeration order wins.
                 return Directory.EnumerateFiles(NucleusPaths.Covers)
-                    .FirstOrDefault(f => Path.GetFileName(f).IndexOf(gameId, StringComparison.OrdinalIgnoreCase) >= 0
+                    .FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), gameId, StringComparison.OrdinalIgnoreCase)
                         && IsImage(f));
             }
             catch (Exception)

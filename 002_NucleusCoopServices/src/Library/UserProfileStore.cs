@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Linq;
 using System.Threading.Tasks;
@@ -17,12 +18,11 @@ namespace Nucleus.Coop.Services.Library
         /// One write at a time. Two writers would clash on the same .tmp file.
         /// </summary>
         private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
-        // The newest json only: a write made while another was in flight replaces it, so a burst
-        // is one write rather than a queue, and the last value always reaches the disk
-        private string pendingJson;
-        // Captured with the json, never read here: the profile in force and the player's can't
-        // disagree, and the queue never re-reads anything a next user could already have changed
-        private string pendingPath;
+        // The newest json of each file, keyed by the path captured with it: a write made while
+        // another was in flight replaces the one for the same file, so a burst is one write rather
+        // than a queue, and each file's last value always reaches the disk. The queue never
+        // re-reads anything a next user could already have changed
+        private readonly ConcurrentDictionary<string, string> pending = new ConcurrentDictionary<string, string>();
 
         /// <summary>
         /// Writes the profile to disk. Returns without waiting: a burst of writes becomes one,
@@ -41,10 +41,9 @@ namespace Nucleus.Coop.Services.Library
             // Captured now, with the path: both follow the profile, and it could be swapped
             // for another by the time the queue reaches them
             var json = JsonConvert.SerializeObject(profile.User, Formatting.Indented);
-            // The path is published before the json. A writer that takes a json therefore also
-            // sees a path at least that new.
-            Interlocked.Exchange(ref pendingPath, profile.GetUserProfilePath());
-            Interlocked.Exchange(ref pendingJson, json);
+            // The json and its path are published as one, so a writer never pairs a json with
+            // another profile's path.
+            pending[profile.GetUserProfilePath()] = json;
             // Each call queues a writer. A writer that finds the json already taken writes
             // nothing, so its task can finish before the newest value is on disk.
             return Task.Run(WritePendingAsync);
@@ -55,11 +54,11 @@ namespace Nucleus.Coop.Services.Library
             await writeLock.WaitAsync().ConfigureAwait(false);
             try
             {
-                // Taking and clearing the json means later writers skip a value already written.
-                var json = Interlocked.Exchange(ref pendingJson, null);
-                var path = Volatile.Read(ref pendingPath);
-                if (json == null || path == null) return;
-                WriteAtomically(path, json);
+                // Taking each json out means later writers skip a value already written.
+                foreach (var path in pending.Keys)
+                {
+                    if (pending.TryRemove(path, out var json)) WriteAtomically(path, json);
+                }
             }
             catch (Exception e)
             {
