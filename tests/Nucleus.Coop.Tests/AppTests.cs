@@ -26,7 +26,7 @@ namespace Nucleus.Coop.Tests
         }
 
         private static Dictionary<string, string> Catalogue()
-            => JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Root, "002_NucleusCoopServices", "lang", "en.json")));
+            => JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Root, "Nucleus.Coop", "lang", "en.json")));
 
         [Fact]
         public void TellsTheLauncherFactsAndRefusesAMissingFolder()
