@@ -21,7 +21,7 @@ namespace Nucleus.Bridge
         /// <param name="context">The transport's thread; <c>null</c> to send on the calling thread.</param>
         /// <param name="send">Where encoded notifications are sent, on <paramref name="context"/>.</param>
         /// <param name="log">Diagnostics; the emitter never sends logs.</param>
-        public BridgeEventEmitter(Model.ContractModel contract, SynchronizationContext context,
+        public BridgeEventEmitter(ContractModel contract, SynchronizationContext context,
             Action<string> send, Action<BridgeLogLevel, string> log)
         {
             // ToDictionary throws if two events share a payload type, so each payload type maps to

@@ -76,11 +76,11 @@ namespace Nucleus.Bridge
         /// </param>
         /// <param name="contract">
         /// The contract whose methods are served and whose events are entered; <c>null</c> means
-        /// <see cref="Model.ContractModel.Default"/>.
+        /// <see cref="ContractModel.Default"/>.
         /// </param>
-        public BridgeHost(SynchronizationContext synchronizationContext = null, Action<BridgeLogEntry> log = null, Model.ContractModel contract = null)
+        public BridgeHost(SynchronizationContext synchronizationContext = null, Action<BridgeLogEntry> log = null, ContractModel contract = null)
         {
-            Contract = contract ?? Model.ContractModel.Default;
+            Contract = contract ?? ContractModel.Default;
             SynchronizationContext = synchronizationContext;
             _log = log;
             // ToDictionary throws on duplicate wire names, so a contract with two methods of the
@@ -93,7 +93,7 @@ namespace Nucleus.Bridge
         public event Action<string> Outgoing;
 
         /// <summary>The contract this host serves.</summary>
-        public Model.ContractModel Contract { get; }
+        public ContractModel Contract { get; }
 
         public string ContractHash => Contract.Hash;
 
@@ -532,13 +532,13 @@ namespace Nucleus.Bridge
             }
 
             // Arrays (batches) and bare values are both rejected here.
-            if (!(token is JObject message_))
+            if (!(token is JObject request))
             {
                 errorResponse = JsonRpcWriter.Error(null, BridgeErrorKind.InvalidRequest, "Expected a JSON-RPC request object (batches are not supported).", null);
                 return null;
             }
 
-            bool hasId = message_.TryGetValue("id", out JToken id);
+            bool hasId = request.TryGetValue("id", out JToken id);
             // A null, float, object or array id is refused, and the response carries a null id
             // because the id can't be echoed.
             if (hasId && id.Type != JTokenType.String && id.Type != JTokenType.Integer)
@@ -549,13 +549,13 @@ namespace Nucleus.Bridge
 
             // Errors from here on echo the id. A message without an id still gets a response here,
             // with id null.
-            if ((message_["jsonrpc"] as JValue)?.Value as string != "2.0" || message_["method"]?.Type != JTokenType.String)
+            if ((request["jsonrpc"] as JValue)?.Value as string != "2.0" || request["method"]?.Type != JTokenType.String)
             {
                 errorResponse = JsonRpcWriter.Error(id, BridgeErrorKind.InvalidRequest, "Expected \"jsonrpc\": \"2.0\" and a string \"method\".", null);
                 return null;
             }
 
-            return new JsonRpcRequest(hasId ? id : null, (string)message_["method"], message_["params"]);
+            return new JsonRpcRequest(hasId ? id : null, (string)request["method"], request["params"]);
         }
     }
 
@@ -697,11 +697,11 @@ namespace Nucleus.Bridge
         private object Bind(JToken @params, Type type)
         {
             // Missing params (null) and an array of params are both refused; only an object binds.
-            if (!(@params is JObject object_))
+            if (!(@params is JObject paramsObject))
                 throw new BridgeException(BridgeErrorKind.InvalidParams, "'" + Model.WireName + "' expects params: a " + type.Name + " object.", BadParams);
             try
             {
-                return object_.ToObject(type, BridgeJson.Serializer);
+                return paramsObject.ToObject(type, BridgeJson.Serializer);
             }
             catch (JsonException exception)
             {

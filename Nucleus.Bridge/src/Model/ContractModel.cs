@@ -66,8 +66,7 @@ namespace Nucleus.Bridge.Model
 		/// <summary>Builds a model, throwing <see cref="ContractModelException"/> when the contract breaks a rule.</summary>
 		public static ContractModel Build(IEnumerable<Type> types, XmlDocs docs = null)
 		{
-			var model = new ContractModelBuilder().Build(types, docs);
-			return model;
+			return new ContractModelBuilder().Build(types, docs);
 		}
 
 		/// <summary>The contract as canonical JSON.</summary>

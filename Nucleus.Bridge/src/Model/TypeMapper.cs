@@ -204,7 +204,7 @@ internal sealed class TypeMapper
         }
         // Metadata token order keeps members in declaration order. Their numeric values are not
         // carried on the wire.
-        var members = type.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+        var members = type.GetFields(BindingFlags.Public | BindingFlags.Static)
             .OrderBy(f => f.MetadataToken)
             .Select(field =>
             {
@@ -224,8 +224,8 @@ internal sealed class TypeMapper
     {
         var type = property.DeclaringType!;
         var name = property.UnderlyingName!;
-        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public |
-                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly;
+        var flags = BindingFlags.Instance | BindingFlags.Public |
+                    BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         // A property wins over a field of the same name. DeclaredOnly confines the search to the
         // type the serializer named.
         return (MemberInfo?)type.GetProperty(name, flags) ?? type.GetField(name, flags);

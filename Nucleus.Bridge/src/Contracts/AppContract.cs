@@ -33,9 +33,7 @@ public sealed class HelloResponse
 /// <summary>Launcher facts shown on the home screen and the About panel.</summary>
 public sealed class AppInfo
 {
-    /// <summary>
-    /// Has no doc comment, so the generated model carries no text for it.
-    /// </summary>
+    /// <summary>Launcher application version, for display only.</summary>
     public string AppVersion { get; set; } = "";
 
     /// <summary>Where the launcher is installed.</summary>
