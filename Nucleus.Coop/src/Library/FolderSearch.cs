@@ -38,7 +38,7 @@ namespace Nucleus.Coop.Services.Library
         {
             // Counted before the search starts, so FoldersSearched reflects the folders as they
             // were at the start.
-            int folders = search.ExistingFolders.Count;
+            int folderCount = search.ExistingFolders.Count;
             var progress = new ThrottledProgress(events, searchId);
 
             List<AutoSearchCandidate> candidates;
@@ -77,7 +77,7 @@ namespace Nucleus.Coop.Services.Library
             return new FolderSearchResult
             {
                 Candidates = candidates.Select(ToDto).ToList(),
-                FoldersSearched = folders
+                FoldersSearched = folderCount
             };
         }
 

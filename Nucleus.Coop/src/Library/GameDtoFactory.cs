@@ -64,28 +64,28 @@ namespace Nucleus.Coop.Services.Library
         /// </summary>
         public GameSummary Summary(UserGameInfo entry)
         {
-            GenericGameInfo newInfo = entry.Game;
-            GameMetaInfo meta = newInfo.MetaInfo;
-            string cover = GameAssetFiles.FindCover(newInfo.GUID);
-            string hero = GameAssetFiles.FindScreenshots(newInfo.GUID).FirstOrDefault();
+            GenericGameInfo game = entry.Game;
+            GameMetaInfo meta = game.MetaInfo;
+            string cover = GameAssetFiles.FindCover(game.GUID);
+            string hero = GameAssetFiles.FindScreenshots(game.GUID).FirstOrDefault();
 
             // A blank handler id and a negative handler version both become null, and a game
             // without a name falls back to its GUID.
             return new GameSummary
             {
-                Id = newInfo.GUID,
-                Name = newInfo.GameName ?? newInfo.GUID,
-                HandlerId = string.IsNullOrWhiteSpace(newInfo.Hub?.Handler?.Id) ? null : newInfo.Hub.Handler.Id,
-                HandlerVersion = newInfo.Hub?.Handler?.Version >= 0 ? newInfo.Hub.Handler.Version : (int?)null,
-                MaxPlayers = newInfo.MaxPlayers,
-                Inputs = GameInputRules.ToInputs(Flags(newInfo)),
+                Id = game.GUID,
+                Name = game.GameName ?? game.GUID,
+                HandlerId = string.IsNullOrWhiteSpace(game.Hub?.Handler?.Id) ? null : game.Hub.Handler.Id,
+                HandlerVersion = game.Hub?.Handler?.Version >= 0 ? game.Hub.Handler.Version : (int?)null,
+                MaxPlayers = game.MaxPlayers,
+                Inputs = GameInputRules.ToInputs(Flags(game)),
 
                 Favorite = meta.Favorite,
-                UpdateAvailable = ShowsUpdate(newInfo.UpdateAvailable, meta.CheckUpdate, hubOnline()),
-                LatestHandlerVersion = latestVersion(newInfo.GUID),
+                UpdateAvailable = ShowsUpdate(game.UpdateAvailable, meta.CheckUpdate, hubOnline()),
+                LatestHandlerVersion = latestVersion(game.GUID),
 
                 HeroUrl = hero == null ? null : NucleusPaths.AssetUrl(hero),
-                IconUrl = icons.GetUrl(newInfo.GUID, entry.ExePath, meta.IconPath),
+                IconUrl = icons.GetUrl(game.GUID, entry.ExePath, meta.IconPath),
                 CoverUrl = cover == null ? null : NucleusPaths.AssetUrl(cover),
 
                 PlaytimeSeconds = PlaytimeParser.ParseSeconds(meta.TotalPlayTimeRaw),
@@ -97,8 +97,8 @@ namespace Nucleus.Coop.Services.Library
 
         public GameDetails Details(UserGameInfo entry)
         {
-            GenericGameInfo newInfo = entry.Game;
-            GameMetaInfo meta = newInfo.MetaInfo;
+            GenericGameInfo game = entry.Game;
+            GameMetaInfo meta = game.MetaInfo;
             // Profiles are off if either the global setting or this game's own setting disables
             // them.
             bool profilesEnabled = !Nucleus.Gaming.App.Settings.App_Misc.DisableGameProfiles && !meta.DisableProfiles;
@@ -108,23 +108,23 @@ namespace Nucleus.Coop.Services.Library
             return new GameDetails
             {
                 Summary = Summary(entry),
-                Notes = string.IsNullOrEmpty(newInfo.Description) ? null : newInfo.Description,
-                ScreenshotUrls = GameAssetFiles.FindScreenshots(newInfo.GUID)
+                Notes = string.IsNullOrEmpty(game.Description) ? null : game.Description,
+                ScreenshotUrls = GameAssetFiles.FindScreenshots(game.GUID)
                     .Select(NucleusPaths.AssetUrl).Where(url => url != null).ToList(),
 
                 ExecutablePath = entry.ExePath ?? "",
                 Architecture = Architecture(entry.ExePath),
-                HandlerFile = newInfo.JsFileName ?? "",
-                Maintainer = string.IsNullOrWhiteSpace(newInfo.Hub?.Maintainer?.Name) ? null : newInfo.Hub.Maintainer.Name,
-                SteamId = string.IsNullOrWhiteSpace(newInfo.SteamID) ? null : newInfo.SteamID,
-                ContentFolder = Path.Combine(GameManager.Instance.GetAppContentPath(), newInfo.GUID),
+                HandlerFile = game.JsFileName ?? "",
+                Maintainer = string.IsNullOrWhiteSpace(game.Hub?.Maintainer?.Name) ? null : game.Hub.Maintainer.Name,
+                SteamId = string.IsNullOrWhiteSpace(game.SteamID) ? null : game.SteamID,
+                ContentFolder = Path.Combine(GameManager.Instance.GetAppContentPath(), game.GUID),
 
                 ProfilesEnabled = profilesEnabled,
-                ProfileCount = CountProfiles(newInfo.GUID),
-                HasOptions = (newInfo.Options?.Count ?? 0) > 0 || (newInfo.CustomSteps?.Count ?? 0) > 0,
+                ProfileCount = CountProfiles(game.GUID),
+                HasOptions = (game.Options?.Count ?? 0) > 0 || (game.CustomSteps?.Count ?? 0) > 0,
                 ShowNotesFirst = meta.FirstLaunch
                     && !Nucleus.Gaming.App.Settings.App_Misc.DisableForcedNote
-                    && (newInfo.Description?.Length ?? 0) > 0
+                    && (game.Description?.Length ?? 0) > 0
             };
         }
 

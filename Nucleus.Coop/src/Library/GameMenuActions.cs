@@ -73,7 +73,7 @@ namespace Nucleus.Coop.Services.Library
                 KeepSymLink = meta.KeepSymLink,
                 DisableProfiles = meta.DisableProfiles,
                 CheckUpdate = meta.CheckUpdate,
-                SteamLanguage = meta.SteamLanguage ?? "App Setting",
+                SteamLanguage = meta.SteamLanguage ?? GameMenuBuilder.AppSettingLanguage,
                 ProfilesDisabledGlobally = Gaming.App.Settings.App_Misc.DisableGameProfiles,
                 CoverExists = File.Exists(GameAssetFiles.CoverPath(game.GUID)),
                 ScreenshotsExist = Directory.Exists(GameAssetFiles.ScreenshotsFolder(game.GUID))
@@ -103,10 +103,10 @@ namespace Nucleus.Coop.Services.Library
             if (!Contains(GameMenuBuilder.Build(context).Items, itemId))
                 throw new BridgeException(BridgeErrorKind.ItemUnavailable,
                     I18n.T("host.library.errors.itemUnavailable"), new { reason = "itemUnavailable", item = itemId });
-            // For folder rows the suffix is the folder's full path. For backup rows it is the
+            // For folder rows the target is the folder's full path. For backup rows it is the
             // player's nickname under BackupRoot.
-            var (kind, suffix) = GameMenuBuilder.ParseId(itemId);
-            switch (kind)
+            var (action, target) = GameMenuBuilder.ParseId(itemId);
+            switch (action)
             {
                 case "notes":
                 case "details":
@@ -142,19 +142,19 @@ namespace Nucleus.Coop.Services.Library
                             new { reason = "filesLocked", path = game.Content_Folder });
                     return;
                 case "openDocumentsSave": case "openDocumentsConfig": case "openUserConfig": case "openUserSave":
-                    OpenFolder(suffix);
+                    OpenFolder(target);
                     return;
                 case "deleteDocumentsSave": case "deleteUserSave": case "deleteUserConfig": case "deleteDocumentsConfig":
                     RefuseDuringSession();
-                    await DeleteFolderAsync(suffix);
+                    await DeleteFolderAsync(target);
                     core.Notifier.GamesChanged(new[] { gameId });
                     return;
                 case "openBackup":
-                    OpenFolder(Path.Combine(BackupRoot(gameId), suffix));
+                    OpenFolder(Path.Combine(BackupRoot(gameId), target));
                     return;
                 case "deleteBackup":
                     RefuseDuringSession();
-                    await DeleteFolderAsync(Path.Combine(BackupRoot(gameId), suffix));
+                    await DeleteFolderAsync(Path.Combine(BackupRoot(gameId), target));
                     core.Notifier.GamesChanged(new[] { gameId });
                     return;
                 case "useApiIndex":
@@ -301,9 +301,9 @@ namespace Nucleus.Coop.Services.Library
                 DocumentsConfig = documentsConfig, DocumentsSave = documentsSave };
             const string DocPrefix = @"documents\";
             if (userConfig?.Length > 0 && userConfig.StartsWith(DocPrefix, StringComparison.OrdinalIgnoreCase))
-            { paths.DocumentsConfig = userConfig.Substring(10); paths.UserConfig = null; }
+            { paths.DocumentsConfig = userConfig.Substring(DocPrefix.Length); paths.UserConfig = null; }
             if (userSave?.Length > 0 && userSave.StartsWith(DocPrefix, StringComparison.OrdinalIgnoreCase))
-            { paths.DocumentsSave = userSave.Substring(10); paths.UserSave = null; }
+            { paths.DocumentsSave = userSave.Substring(DocPrefix.Length); paths.UserSave = null; }
             return paths;
         }
 
@@ -343,11 +343,11 @@ namespace Nucleus.Coop.Services.Library
             if (string.IsNullOrEmpty(suffix)) return targets;
             // Roots that differ only in case or a trailing backslash would give the same path.
             // Distinct removes only the case duplicates.
-            foreach (var tail in roots.Distinct(System.StringComparer.OrdinalIgnoreCase))
+            foreach (var root in roots.Distinct(System.StringComparer.OrdinalIgnoreCase))
             {
                 try
                 {
-                    var parent = tail.TrimEnd('\\');
+                    var parent = root.TrimEnd('\\');
                     var path = Path.Combine(parent, suffix);
                     if (!Directory.Exists(path)) continue;
                     string label;
@@ -500,7 +500,7 @@ namespace Nucleus.Coop.Services.Library
         public bool KeepSymLink { get; set; }
         public bool DisableProfiles { get; set; }
         public bool CheckUpdate { get; set; }
-        public string SteamLanguage { get; set; } = "App Setting";
+        public string SteamLanguage { get; set; } = GameMenuBuilder.AppSettingLanguage;
         public bool ProfilesDisabledGlobally { get; set; }
         public bool CoverExists { get; set; }
         public bool ScreenshotsExist { get; set; }

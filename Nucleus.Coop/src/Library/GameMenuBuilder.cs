@@ -77,13 +77,13 @@ namespace Nucleus.Coop.Services.Library
         // Whether the game's input setup allows the XInput API index.
         public static bool SupportsApiIndex(GameMenuContext c)
         {
-            HandlerInputFlags i = c.Inputs;
+            HandlerInputFlags inputs = c.Inputs;
             // This check uses the raw flags and doesn't read their meaning. A rerouted XInput or
             // one with the device hook still counts when the proto XInput hook or SDL2 is on.
-            bool xinput = (i.XInputEnabled && !i.XInputReroute && !i.ProtoDinputDeviceHook) || i.ProtoXinputHook || i.Sdl2Enabled;
+            bool xinput = (inputs.XInputEnabled && !inputs.XInputReroute && !inputs.ProtoDinputDeviceHook) || inputs.ProtoXinputHook || inputs.Sdl2Enabled;
 
             // Any one of these turns support off, even when the XInput check above passed.
-            return xinput && !c.UseDevReorder && !c.CreateSingleDeviceFile && !i.DInputEnabled;
+            return xinput && !c.UseDevReorder && !c.CreateSingleDeviceFile && !inputs.DInputEnabled;
         }
 
         public static bool ShowUseApiIndex(GameMenuContext c)
@@ -292,7 +292,7 @@ namespace Nucleus.Coop.Services.Library
 
         // The id arrives as e.g. 'openBackup:name'. The part before the first ':' is the action,
         // the rest is the target; an id without one has no target.
-        public static (string action, string folder) ParseId(string itemId)
+        public static (string action, string target) ParseId(string itemId)
         {
             // This splits at the first ':' only, so a target that itself contains ':' stays whole.
             // For example, "openUserConfig:C:\Saves" gives ("openUserConfig", "C:\Saves"),

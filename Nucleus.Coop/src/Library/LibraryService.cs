@@ -277,7 +277,7 @@ namespace Nucleus.Coop.Services.Library
         {
             var searchId = request?.SearchId?.Trim() ?? "";
             // The id is trimmed first and must then be 1 to 64 characters long.
-            if (searchId.Length == 0 || searchId.Length > 64)
+            if (searchId.Length == 0 || searchId.Length > FolderSearch.MaxSearchIdLength)
                 throw new BridgeException(BridgeErrorKind.InvalidRequest, "searchId is required (64 characters at most).");
 
             GenericGameInfo? game = null;

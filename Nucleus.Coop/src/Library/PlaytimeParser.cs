@@ -58,20 +58,20 @@ namespace Nucleus.Coop.Services.Library
             if (DateTime.TryParseExact(s, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var roundTrip))
                 return ToUtc(roundTrip);
             // AssumeLocal reads a string without an offset as local time.
-            const DateTimeStyles S = DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite
+            const DateTimeStyles Styles = DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite
                 | DateTimeStyles.AllowInnerWhite | DateTimeStyles.AssumeLocal;
-            if (DateTime.TryParse(s, current ?? CultureInfo.CurrentCulture, S, out var inCurrent))
+            if (DateTime.TryParse(s, current ?? CultureInfo.CurrentCulture, Styles, out var inCurrent))
                 return ToUtc(inCurrent);
 
-            if (DateTime.TryParse(s, CultureInfo.InvariantCulture, S, out var inv))
-                return ToUtc(inv);
+            if (DateTime.TryParse(s, CultureInfo.InvariantCulture, Styles, out var inInvariant))
+                return ToUtc(inInvariant);
 
             foreach (var name in FallbackCultures)
             {
                 try
                 {
                     // A culture the system lacks is skipped rather than ending the search.
-                    if (DateTime.TryParse(s, CultureInfo.GetCultureInfo(name), S, out var dt))
+                    if (DateTime.TryParse(s, CultureInfo.GetCultureInfo(name), Styles, out var dt))
                         return ToUtc(dt);
                 }
                 catch (CultureNotFoundException) { }
