@@ -248,7 +248,7 @@ namespace Nucleus.Coop.Services.Profiles
                     IdealProcessor = slot.IdealProcessor,
                     Affinity = slot.Affinity,
                     PriorityClass = slot.PriorityClass,
-                    AudioDevice = i < 8 && model.AudioInstances.TryGetValue("AudioInstance" + (i + 1), out string d) ? d : "Default",
+                    AudioDevice = i < 8 && model.AudioInstances.TryGetValue("AudioInstance" + (i + 1), out string d) ? d : AudioOutputs.Default,
                 });
             }
 
@@ -323,7 +323,7 @@ namespace Nucleus.Coop.Services.Profiles
                 string key = "AudioInstance" + (i + 1);
                 string claimed = i < slotsIn.Count && !string.IsNullOrEmpty(slotsIn[i]?.AudioDevice)
                     ? slotsIn[i].AudioDevice
-                    : current.AudioInstances.TryGetValue(key, out string existing) ? existing : "Default";
+                    : current.AudioInstances.TryGetValue(key, out string existing) ? existing : AudioOutputs.Default;
                 if (i < slotsIn.Count && !session.Audio.IsKnown(claimed))
                 {
                     errors.Add(new ValidationError { Field = "slots.audioDevice", Index = i, Message = I18n.T("host.profiles.errors.audioUnavailable") });
@@ -389,15 +389,15 @@ namespace Nucleus.Coop.Services.Profiles
             {
                 foreach (var screen in System.Windows.Forms.Screen.AllScreens)
                 {
-                    var vDevMode = new MonitorsDpiScaling.DEVMODE();
+                    var devMode = new MonitorsDpiScaling.DEVMODE();
                     // EnumDisplaySettings returns false past the last mode, which ends the loop
                     // for that screen.
-                    for (int i = 0; MonitorsDpiScaling.EnumDisplaySettings(screen.DeviceName, i, ref vDevMode); i++)
+                    for (int i = 0; MonitorsDpiScaling.EnumDisplaySettings(screen.DeviceName, i, ref devMode); i++)
                     {
-                        string resolution = string.Format("{0}X{1}", vDevMode.dmPelsWidth, vDevMode.dmPelsHeight);
+                        string resolution = string.Format("{0}X{1}", devMode.dmPelsWidth, devMode.dmPelsHeight);
                         // Modes larger than the screen's current bounds are skipped, and
                         // duplicates across screens are kept once, in discovery order.
-                        if (vDevMode.dmPelsWidth <= screen.Bounds.Width && vDevMode.dmPelsHeight <= screen.Bounds.Height
+                        if (devMode.dmPelsWidth <= screen.Bounds.Width && devMode.dmPelsHeight <= screen.Bounds.Height
                             && !resolutions.Contains(resolution))
                         {
                             resolutions.Add(resolution);

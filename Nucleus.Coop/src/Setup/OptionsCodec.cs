@@ -172,7 +172,7 @@ internal static class OptionsCodec
         switch (stored)
         {
             case IDictionary<string, object> dictionary:
-                return dictionary.TryGetValue("Name", out object live) ? live?.ToString() : null;
+                return dictionary.TryGetValue("Name", out object name) ? name?.ToString() : null;
             // Only text that opens with a brace after leading space is parsed; malformed or
             // non-object JSON yields null.
             case string text when text.TrimStart().StartsWith("{"):
@@ -253,7 +253,7 @@ internal static class OptionsCodec
     // whose stored value resolved to one of their items.
     public static HashSet<string> Merge(IList<GameOption> options, IDictionary<string, object> values)
     {
-        HashSet<string> normalised = new();
+        HashSet<string> resolvedSteps = new();
         foreach (GameOption option in options)
         {
             // A missing key reads as null and is written back normalised, so every option's key
@@ -263,9 +263,9 @@ internal static class OptionsCodec
             values[option.Key] = value;
             if (option.Hidden && matched)
             {
-                normalised.Add(option.Key);
+                resolvedSteps.Add(option.Key);
             }
         }
-        return normalised;
+        return resolvedSteps;
     }
 }

@@ -31,14 +31,14 @@ namespace Nucleus.Coop.Services.Setup
         public static List<SetupCheck> Compute(SetupSession session)
         {
             var checks = new List<SetupCheck>();
-            var user = session.Game;
+            var userGame = session.Game;
             var info = GameProfile.Game;
             // With no session game or no profile game, no checks are produced at all, not even the
             // game-found one.
-            if (user == null || info == null) return checks;
+            if (userGame == null || info == null) return checks;
             // A null ExePath becomes empty, so File.Exists returns false and the game reports as
             // missing. It also keeps the StartsWith tests below from throwing.
-            string exePath = user.ExePath ?? "";
+            string exePath = userGame.ExePath ?? "";
 
             checks.Add(File.Exists(exePath)
                 ? Check(GameFound, CheckState.Ok, I18n.T("host.setup.checks.gameFound.ok"), exePath)

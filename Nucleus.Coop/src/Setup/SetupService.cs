@@ -221,10 +221,10 @@ namespace Nucleus.Coop.Services.Setup
                 throw SetupSession.Conflict("invalidNickname", I18n.T("host.setup.errors.emptyNickname"));
             if (steamId != null)
             {
-                var gameRef = GameProfile.Game;
+                var game = GameProfile.Game;
                 // Steam IDs supplied by the handler lock only the indices its array covers. A
                 // player past the end of that array can still be edited.
-                if (gameRef.UseHandlerSteamIds && gameRef.PlayerSteamIDs != null && index < gameRef.PlayerSteamIDs.Length)
+                if (game.UseHandlerSteamIds && game.PlayerSteamIDs != null && index < game.PlayerSteamIDs.Length)
                     throw SetupSession.Conflict("steamIdLocked", I18n.T("host.setup.errors.steamIdLocked"));
                 // An empty value or "-1" means clear. Anything else must be exactly 17 decimal
                 // digits, so "7656119" and "7656119800000000x" are both refused.
@@ -272,7 +272,7 @@ namespace Nucleus.Coop.Services.Setup
                 throw SetupSession.Conflict("noAudioSlot", I18n.T("host.setup.errors.noAudioSlot", new { max = 8 }));
 
             // Null or empty selects the output named "Default".
-            var audioDevice = string.IsNullOrEmpty(request.AudioDeviceId) ? "Default" : request.AudioDeviceId;
+            var audioDevice = string.IsNullOrEmpty(request.AudioDeviceId) ? AudioOutputs.Default : request.AudioDeviceId;
             // An unknown output triggers one refresh of the audio list, and the lookup is retried
             // before the request is refused.
             if (!session.Audio.IsKnown(audioDevice)) { session.Audio.Refresh(); if (!session.Audio.IsKnown(audioDevice)) throw new BridgeException(BridgeErrorKind.GameNotFound, I18n.T("host.setup.errors.audioOutputNotFound"), new { audioDevice }); }
@@ -297,12 +297,12 @@ namespace Nucleus.Coop.Services.Setup
             {
                 // This check has a label but can't be fixed from here, because it needs the
                 // picker.
-                case "gameFound": throw SetupSession.Conflict("needsPicker", I18n.T("host.setup.errors.needsPicker"));
+                case SetupChecks.GameFound: throw SetupSession.Conflict("needsPicker", I18n.T("host.setup.errors.needsPicker"));
                 // A successful restart falls through to the commit below. A refusal to restart is
                 // reported as cancelled.
-                case "admin": if (!SetupChecks.RestartAsAdministrator()) throw SetupSession.Conflict("cancelled", I18n.T("host.setup.errors.adminCancelled")); break;
-                case "handlerUpToDate": return await UpdateHandler();
-                case "inputLock":
+                case SetupChecks.Admin: if (!SetupChecks.RestartAsAdministrator()) throw SetupSession.Conflict("cancelled", I18n.T("host.setup.errors.adminCancelled")); break;
+                case SetupChecks.HandlerUpToDate: return await UpdateHandler();
+                case SetupChecks.InputLock:
                     App_Misc.IgnoreInputLockReminder = true;
                     session.Events.Emit(new SettingsChanged { Keys = { "misc.ignoreInputLockReminder" } });
                     return session.CommitCommand();
@@ -318,10 +318,10 @@ namespace Nucleus.Coop.Services.Setup
             // Add returns false when an update is already running, so a second request is refused
             // rather than running in parallel. The finally clears the mark even if the download
             // throws.
-            if (!session.BusyChecks.Add("handlerUpToDate")) throw SetupSession.Conflict("busy", I18n.T("host.setup.errors.updateBusy"));
+            if (!session.BusyChecks.Add(SetupChecks.HandlerUpToDate)) throw SetupSession.Conflict("busy", I18n.T("host.setup.errors.updateBusy"));
             session.RequestRefresh();                                   // let the menu show the in-progress row while the download runs
             try { await session.HandlerUpdater.UpdateAsync(gameId, CancellationToken.None); }
-            finally { session.BusyChecks.Remove("handlerUpToDate"); }
+            finally { session.BusyChecks.Remove(SetupChecks.HandlerUpToDate); }
             // While the update ran, the setup may have been closed, a session started, or another
             // game opened. The state is rebuilt only when the same game is still being edited.
             if (session.IsOpen && !session.SessionActive && session.Game?.GameGuid == gameId)

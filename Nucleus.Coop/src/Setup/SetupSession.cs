@@ -283,9 +283,9 @@ namespace Nucleus.Coop.Services.Setup
         /// </summary>
         public T CaptureErrors<T>(Func<T> action, out List<string> errors)
         {
-            var captured = errors = new List<string>();
+            errors = new List<string>();
             var previous = UserPrompts.Handler;
-            UserPrompts.Handler = new CapturedPrompts(captured, previous);
+            UserPrompts.Handler = new CapturedPrompts(errors, previous);
             try
             {
                 return action();

@@ -464,7 +464,7 @@ namespace Nucleus.Coop.Services.Setup
             GameProfile.AudioInstances.TryGetValue("AudioInstance" + (index + 1), out var device) &&
             !string.IsNullOrEmpty(device)
                 ? device
-                : "Default";
+                : AudioOutputs.Default;
 
         // Handler image URLs are served under the handler's folder name. Each path segment is
         // lower-cased and percent-encoded so a name can't break the URL.
@@ -531,16 +531,16 @@ namespace Nucleus.Coop.Services.Setup
         // The kind of device a profile player still to be added wants.
         private static DeviceKind TemplateKind(PlayerInfo template)
         {
-            // The kind is decided in DeviceIds from these flags. count only counts non-empty HID
+            // The kind is decided in DeviceIds from these flags. hidCount only counts non-empty HID
             // ids, so null or blank entries don't add to it.
             bool xinput = template.IsXInput;
             bool dinput = template.IsDInput;
-            bool gamepad = template.IsSDL2 || template.IsSDL3;
-            bool keyboard = template.GamepadGuid == SingleKeyboardGuid;
-            bool mouse = template.IsRawMouse;
-            int count = template.HIDDeviceID?.Count(h => !string.IsNullOrEmpty(h)) ?? 0;
+            bool sdl = template.IsSDL2 || template.IsSDL3;
+            bool singleKeyboard = template.GamepadGuid == SingleKeyboardGuid;
+            bool rawMouse = template.IsRawMouse;
+            int hidCount = template.HIDDeviceID?.Count(h => !string.IsNullOrEmpty(h)) ?? 0;
 
-            return DeviceIds.TemplateKind(xinput, dinput, gamepad, keyboard, mouse, count);
+            return DeviceIds.TemplateKind(xinput, dinput, sdl, singleKeyboard, rawMouse, hidCount);
         }
 
         internal static PlayerInfo UnidentifiedPad(IEnumerable<PlayerInfo> devices, DateTime nowUtc)
