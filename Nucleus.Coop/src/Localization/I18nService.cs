@@ -69,7 +69,7 @@ namespace Nucleus.Coop.Services.Localization
             var locale = _translator.Resolve(request?.Locale);
             if (locale == null)
             {
-                throw new BridgeException(BridgeErrorKind.NotFound, I18n.T("host.i18n.errors.notAvailable", null), new { locale = request?.Locale });
+                throw new BridgeException(BridgeErrorKind.NotFound, I18n.T("host.i18n.errors.notAvailable"), new { locale = request?.Locale });
             }
 
             // Keys are compared case-sensitively. If a key comes twice, the later value overwrites
@@ -89,7 +89,7 @@ namespace Nucleus.Coop.Services.Localization
             // InvalidParams here, where GetStrings reports NotFound.
             if (!LanguageSettings.Choose(request?.Locale ?? "", _translator, _store))
             {
-                throw new BridgeException(BridgeErrorKind.InvalidParams, I18n.T("host.i18n.errors.notAvailable", null), new { locale = request?.Locale });
+                throw new BridgeException(BridgeErrorKind.InvalidParams, I18n.T("host.i18n.errors.notAvailable"), new { locale = request?.Locale });
             }
         }
 

@@ -53,7 +53,7 @@ namespace Nucleus.Coop.Services.Settings
 
             // Player number to its index in submitted; used to reject a number listed twice and to
             // attach duplicate errors to a submitted row.
-            var duplicate = new Dictionary<int, int>();
+            var submittedIndex = new Dictionary<int, int>();
             for (var i = 0; i < submitted.Count; i++)
             {
                 var player = submitted[i];
@@ -63,12 +63,12 @@ namespace Nucleus.Coop.Services.Settings
                     continue;
                 }
                 // The first listing of a number wins; later ones are only reported.
-                if (duplicate.ContainsKey(player.Number))
+                if (submittedIndex.ContainsKey(player.Number))
                 {
                     errors.Add(new ValidationError { Field = "number", Index = i, Message = I18n.T("host.settings.players.errors.listedTwice", new { number = player.Number }) });
                     continue;
                 }
-                duplicate[player.Number] = i;
+                submittedIndex[player.Number] = i;
 
                 var identity = identities[player.Number - 1];
 
@@ -99,10 +99,10 @@ namespace Nucleus.Coop.Services.Settings
             }
 
             // Duplicates are checked across all slots; nicknames ignore case and a blank Steam ID counts as its default.
-            ReportDuplicates(identities, p => p.Nickname.ToUpperInvariant(), "nickname", number => I18n.T("host.settings.players.errors.nicknameInUse", new { number }), duplicate, errors);
+            ReportDuplicates(identities, p => p.Nickname.ToUpperInvariant(), "nickname", number => I18n.T("host.settings.players.errors.nicknameInUse", new { number }), submittedIndex, errors);
             // A blank Steam ID takes its default here, so player 2 entering player 5's default ID
             // clashes with a blank player 5.
-            ReportDuplicates(identities, p => p.SteamId.Length == 0 ? DefaultSteamId(p.Number) : p.SteamId, "steamId", number => I18n.T("host.settings.players.errors.steamIdInUse", new { number }), duplicate, errors);
+            ReportDuplicates(identities, p => p.SteamId.Length == 0 ? DefaultSteamId(p.Number) : p.SteamId, "steamId", number => I18n.T("host.settings.players.errors.steamIdInUse", new { number }), submittedIndex, errors);
 
             return (errors, identities);
         }
@@ -125,14 +125,14 @@ namespace Nucleus.Coop.Services.Settings
             return null;
         }
 
-        private static void ReportDuplicates(List<PlayerIdentity> players, Func<PlayerIdentity, string> identity, string field, Func<int, string> message, Dictionary<int, int> submittedIndex, List<ValidationError> errors)
+        private static void ReportDuplicates(List<PlayerIdentity> players, Func<PlayerIdentity, string> keyOf, string field, Func<int, string> message, Dictionary<int, int> submittedIndex, List<ValidationError> errors)
         {
             // First holder of each key in player-number order; every later holder is compared
             // against it.
             var seen = new Dictionary<string, PlayerIdentity>();
             foreach (var player in players)
             {
-                var key = identity(player);
+                var key = keyOf(player);
                 if (!seen.TryGetValue(key, out var first))
                 {
                     seen[key] = player;

@@ -34,7 +34,7 @@ namespace Nucleus.Coop.Services.Settings
         public Func<List<SettingChoice>> DynamicChoices { get; set; }
 
         /// <summary>
-        /// What a save has to consider beyond the validation when it changes this setting; null when nothing.
+        /// What a save has to consider beyond the validation when it changes this setting; None when nothing.
         /// </summary>
         public SettingEffects Effects { get; set; }
     }

@@ -7,7 +7,7 @@ using Nucleus.Gaming.Localization;
 namespace Nucleus.Coop.Services.Settings
 {
     /// <summary>What a settings change asks of other components.</summary>
-    [FlagsAttribute]
+    [Flags]
     public enum SettingEffects
     {
         /// <summary>

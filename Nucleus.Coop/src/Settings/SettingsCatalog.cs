@@ -76,8 +76,7 @@ namespace Nucleus.Coop.Services.Settings
             new ExclusiveRule("layout.cutscenesMuteAudioOnly", new[] { "layout.cutscenesKeepAspectRatio", "layout.cutscenesUnfocus" }, T("host.settings.rules.cutscenesMuteAudioOnly")),
         };
 
-        /// <summary>The full ordered list of KEYBOARD reminder rows. Single source for both
-        /// <see cref="ReminderConventions"/>' label-set and <see cref="SettingsReminderState"/>' content-map.</summary>
+        /// <summary>The full ordered list of KEYBOARD reminder rows.</summary>
         public static IReadOnlyList<(string Label, string Key)> KeyboardReminderRows => new (string Label, string Key)[]
         {
             (T("host.settings.reminderImage.rows.closeApp"), "hotkeys.closeApp"),

@@ -427,7 +427,7 @@ namespace Nucleus.Coop.Services.Settings
         /// to 32.
         /// </summary>
         private static bool IsDefaultNickname(string nickname) =>
-            System.Linq.Enumerable.Range(1, 32)
+            System.Linq.Enumerable.Range(1, PlayerIdentitiesRules.MaxPlayers)
                 .Any(n => System.StringComparer.OrdinalIgnoreCase.Equals(
                               nickname, PlayerIdentitiesRules.DefaultNickname(n)));
 
@@ -435,7 +435,7 @@ namespace Nucleus.Coop.Services.Settings
         /// The identities currently stored, with default names and IDs left blank.
         /// </summary>
         private static System.Collections.Generic.List<PlayerIdentity> CurrentPlayers()
-            => System.Linq.Enumerable.Range(1, 32).Select(n =>
+            => System.Linq.Enumerable.Range(1, PlayerIdentitiesRules.MaxPlayers).Select(n =>
             {
                 int i = n - 1;
                 string nickname = PlayersIdentityCache.GetNicknameAt(i) ?? "";
@@ -617,7 +617,7 @@ namespace Nucleus.Coop.Services.Settings
     }
 
     /// <summary>
-    /// Settings that may not use the same keyboard key: <see cref="First"/> and
+    /// Toggles that may not be on together: <see cref="First"/> and
     /// each of <see cref="Others"/>.
     /// </summary>
     public sealed class ExclusiveRule

@@ -52,10 +52,10 @@ namespace Nucleus.Coop.Services.Settings
             // Unset values ("") never clash; keys whose own value failed keep their stored one.
             foreach (var rule in rules.Where(r => r.UniqueGroup != null && changed.Contains(r.Key)))
             {
-                var value = SameKey(rule, after[rule.Key]);
+                var value = ComparisonKey(rule, after[rule.Key]);
                 if (value.Length == 0) continue;
                 var other = rules.FirstOrDefault(r => r != rule && r.UniqueGroup == rule.UniqueGroup
-                    && after.TryGetValue(r.Key, out var v) && SameKey(r, v) == value);
+                    && after.TryGetValue(r.Key, out var v) && ComparisonKey(r, v) == value);
                 if (other != null)
                     errors.Add(Error(rule.Key, I18n.T("host.settings.errors.inUse", new { setting = other.Label })));
             }
@@ -137,7 +137,7 @@ namespace Nucleus.Coop.Services.Settings
         /// The form two values of a unique group are compared in: one hotkey spelling, and a
         /// combo's buttons in any order, since the runtime value is their sum.
         /// </summary>
-        private static string SameKey(SettingRule rule, string value)
+        private static string ComparisonKey(SettingRule rule, string value)
         {
             if (string.IsNullOrEmpty(value)) return "";
             if (rule.Type == SettingType.Hotkey) return HotkeyFormat.Normalize(value, out _) ?? value;
