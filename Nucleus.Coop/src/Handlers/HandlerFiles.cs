@@ -57,10 +57,10 @@ namespace Nucleus.Coop.Services.Handlers
                             throw new InvalidHandlerPackageException(I18n.T("host.handlers.package.unsafePath", new { path = entry.FullName }));
 
                         // Top-level folders hold the handler's assets
-                        var directory = name.EndsWith("/", StringComparison.Ordinal);
+                        var isDirectory = name.EndsWith("/", StringComparison.Ordinal);
                         // The first-seen casing is kept, and names are compared
                         // case-insensitively, as Windows paths are.
-                        if ((segments.Length > 1 || directory) && !assetFolders.Contains(segments[0], StringComparer.OrdinalIgnoreCase))
+                        if ((segments.Length > 1 || isDirectory) && !assetFolders.Contains(segments[0], StringComparer.OrdinalIgnoreCase))
                             assetFolders.Add(segments[0]);
 
                         // A second guard: the resolved path must stay under the work folder,
@@ -68,7 +68,7 @@ namespace Nucleus.Coop.Services.Handlers
                         var target = Path.GetFullPath(Path.Combine(workFolder, Path.Combine(segments)));
                         if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                             throw new InvalidHandlerPackageException(I18n.T("host.handlers.package.unsafePath", new { path = entry.FullName }));
-                        if (directory)
+                        if (isDirectory)
                             Directory.CreateDirectory(target);
                         else
                         {
@@ -97,8 +97,7 @@ namespace Nucleus.Coop.Services.Handlers
             }
 
             scriptInFolder = FindScript(workFolder, archivePath)
-                ?? throw new InvalidHandlerPackageException(I18n.T("host.handlers.package.noScript"))
-                ;
+                ?? throw new InvalidHandlerPackageException(I18n.T("host.handlers.package.noScript"));
             script = HandlerScript.ParseFile(scriptInFolder);
             if (!script.IsHandler)
                 throw new InvalidHandlerPackageException(I18n.T("host.handlers.package.notAHandler"));
@@ -107,8 +106,7 @@ namespace Nucleus.Coop.Services.Handlers
             // to an error.
             title = HandlerScript.ToTitle(script.GameName)
                 ?? HandlerScript.ToTitle(Path.GetFileNameWithoutExtension(archivePath))
-                ?? throw new InvalidHandlerPackageException(I18n.T("host.handlers.package.noGameName"))
-                ;
+                ?? throw new InvalidHandlerPackageException(I18n.T("host.handlers.package.noGameName"));
             // Asset folders become full paths under the work folder, keeping only those that exist
             // as directories.
             return new ExtractedHandler

@@ -127,7 +127,7 @@ namespace Nucleus.Coop.Services.Handlers
             string work = null;
             try
             {
-                string handlers = Manager.GetJsScriptsPath();
+                string handlersFolder = Manager.GetJsScriptsPath();
                 InstalledHandlerFiles installed;
                 if (extension == ".js")
                 {
@@ -135,19 +135,19 @@ namespace Nucleus.Coop.Services.Handlers
                     if (!script.IsHandler)
                         throw new BridgeException(BridgeErrorKind.InvalidParams, I18n.T("host.handlers.errors.notAHandler"), new { reason = "notAHandler" });
                     string title = System.IO.Path.GetFileNameWithoutExtension(path);
-                    string replaced = CheckConflict(handlers, title, script.Guid, request.Overwrite);
+                    string replaced = CheckConflict(handlersFolder, title, script.Guid, request.Overwrite);
                     Progress(path, null, HandlerInstallStage.Installing, null);
                     installed = await Task.Run(() =>
                     {
                         // The old file is removed and the new one installed in the same background
                         // step, after the conflict check has passed.
-                        RemoveReplacedHandler(handlers, replaced, title);
-                        return HandlerFiles.InstallScript(path, handlers);
+                        RemoveReplacedHandler(handlersFolder, replaced, title);
+                        return HandlerFiles.InstallScript(path, handlersFolder);
                     });
                 }
                 else
                 {
-                    work = NewWorkFolder(handlers);
+                    work = NewWorkFolder(handlersFolder);
                     Progress(path, null, HandlerInstallStage.Installing, 0);
                     IProgress<int> progress = new Progress<int>(p => Progress(path, null, HandlerInstallStage.Installing, p));
                     // Local installs can't be cancelled. Progress<int> reports percentages through
@@ -156,11 +156,11 @@ namespace Nucleus.Coop.Services.Handlers
                     // For packages the title and Guid are only known after extraction, so the
                     // conflict check comes after Extract. A refusal still touches nothing outside
                     // the work folder.
-                    string replaced = CheckConflict(handlers, extracted.Title, extracted.Script.Guid, request.Overwrite);
+                    string replaced = CheckConflict(handlersFolder, extracted.Title, extracted.Script.Guid, request.Overwrite);
                     installed = await Task.Run(() =>
                     {
-                        RemoveReplacedHandler(handlers, replaced, extracted.Title);
-                        return HandlerFiles.Install(extracted, handlers);
+                        RemoveReplacedHandler(handlersFolder, replaced, extracted.Title);
+                        return HandlerFiles.Install(extracted, handlersFolder);
                     });
                 }
                 // A local install passes no hub version, so the recorded latest version is left as
@@ -323,15 +323,15 @@ namespace Nucleus.Coop.Services.Handlers
                 if (package.Sha256.Length == 0)
                     throw new BridgeException(BridgeErrorKind.Upstream, I18n.T("host.handlers.errors.noChecksum"), new { reason = "downloadFailed" });
 
-                string handlers = Manager.GetJsScriptsPath();
-                work = NewWorkFolder(handlers);
+                string handlersFolder = Manager.GetJsScriptsPath();
+                work = NewWorkFolder(handlersFolder);
                 // The archive lives inside the work folder, for example "handler-abc-v3.nc", and
                 // is deleted with it.
                 string archive = System.IO.Path.Combine(work, "handler-" + handler.Id + "-v" + package.Version + ".nc");
-                IProgress<int?> download = new Progress<int?>(p => Progress(handlerId, gameId, HandlerInstallStage.Downloading, p));
+                IProgress<int?> downloadProgress = new Progress<int?>(p => Progress(handlerId, gameId, HandlerInstallStage.Downloading, p));
                 try
                 {
-                    await core.Hub.DownloadToFileAsync(core.Hub.PackageUrl(handler.Id, package.Version, true), archive, package.Sha256, download, cancellationToken);
+                    await core.Hub.DownloadToFileAsync(core.Hub.PackageUrl(handler.Id, package.Version, true), archive, package.Sha256, downloadProgress, cancellationToken);
                 }
                 catch (HubUnavailableException e)
                 {
@@ -348,20 +348,20 @@ namespace Nucleus.Coop.Services.Handlers
                 }
 
                 Progress(handlerId, gameId, HandlerInstallStage.Installing, 0);
-                IProgress<int> extract = new Progress<int>(p => Progress(handlerId, gameId, HandlerInstallStage.Installing, p));
+                IProgress<int> extractProgress = new Progress<int>(p => Progress(handlerId, gameId, HandlerInstallStage.Installing, p));
                 string extractFolder = System.IO.Path.Combine(work, "files");
                 // Files are extracted into a subfolder so they stay apart from the downloaded
                 // archive.
-                ExtractedHandler extracted = await Task.Run(() => HandlerFiles.Extract(archive, extractFolder, extract, cancellationToken), cancellationToken);
+                ExtractedHandler extracted = await Task.Run(() => HandlerFiles.Extract(archive, extractFolder, extractProgress, cancellationToken), cancellationToken);
 
                 // Hub installs always pass overwrite = true, so this never throws here; it only
                 // reports a handler for the same Guid under another file title that must be
                 // removed.
-                string replaced = CheckConflict(handlers, extracted.Title, extracted.Script.Guid, true);
+                string replaced = CheckConflict(handlersFolder, extracted.Title, extracted.Script.Guid, true);
                 InstalledHandlerFiles installed = await Task.Run(() =>
                 {
-                    RemoveReplacedHandler(handlers, replaced, extracted.Title);
-                    return HandlerFiles.Install(extracted, handlers);
+                    RemoveReplacedHandler(handlersFolder, replaced, extracted.Title);
+                    return HandlerFiles.Install(extracted, handlersFolder);
                 });
                 // Records the higher of the two versions. With handler 5 and package 4, version 5
                 // is stored as latest, so the handler is not flagged as outdated right after
@@ -406,18 +406,18 @@ namespace Nucleus.Coop.Services.Handlers
         /// the same game Guid is already installed. A handler for the same game
         /// under a different file title is replaced.
         /// </summary>
-        private static string CheckConflict(string handlers, string title, string guid, bool overwrite)
+        private static string CheckConflict(string handlersFolder, string title, string guid, bool overwrite)
         {
             // Guids compare case-insensitively. An empty Guid never matches an installed handler.
             GenericGameInfo existing = string.IsNullOrEmpty(guid) ? null : Manager.Games.Values.FirstOrDefault(g => string.Equals(g.GUID, guid, StringComparison.OrdinalIgnoreCase));
             string existingTitle = existing?.JsFileName == null ? null : System.IO.Path.GetFileNameWithoutExtension(existing.JsFileName);
-            bool sameFileInstalled = System.IO.File.Exists(HandlerFiles.ScriptPathFor(handlers, title));
+            bool sameFileInstalled = System.IO.File.Exists(HandlerFiles.ScriptPathFor(handlersFolder, title));
             // Without overwrite, either an existing file with this title or a handler for the same
             // Guid is enough to refuse.
             if (!overwrite && (sameFileInstalled || existingTitle != null))
             {
                 string name = existing?.GameName ?? title;
-                throw new BridgeException(BridgeErrorKind.Conflict, I18n.T("host.handlers.errors.alreadyInstalled", new { name }), new { reason = "alreadyInstalled", gameId = existing?.GUID, gameName = name, recycleBin = FileUtil.HasRecycleBin(handlers) });
+                throw new BridgeException(BridgeErrorKind.Conflict, I18n.T("host.handlersFolder.errors.alreadyInstalled", new { name }), new { reason = "alreadyInstalled", gameId = existing?.GUID, gameName = name, recycleBin = FileUtil.HasRecycleBin(handlersFolder) });
             }
             // A different title is returned only when the Guid matches. For example, installed
             // "GameA.js" and incoming "GameA_v2.js" with the same Guid returns "GameA". A
@@ -425,13 +425,13 @@ namespace Nucleus.Coop.Services.Handlers
             return existingTitle != null && !string.Equals(existingTitle, title, StringComparison.OrdinalIgnoreCase) ? existingTitle : null;
         }
 
-        private static void RemoveReplacedHandler(string handlers, string replacedTitle, string newTitle)
+        private static void RemoveReplacedHandler(string handlersFolder, string replacedTitle, string newTitle)
         {
             // Also guards against deleting the file that is about to be installed when both titles
             // are equal.
             if (replacedTitle != null && !string.Equals(replacedTitle, newTitle, StringComparison.OrdinalIgnoreCase))
             {
-                HandlerFiles.DeleteHandlerFiles(handlers, replacedTitle);
+                HandlerFiles.DeleteHandlerFiles(handlersFolder, replacedTitle);
                 ServiceLog.Info("removed " + replacedTitle + ".js, replaced by " + newTitle + ".js (same game)");
             }
         }
@@ -441,7 +441,7 @@ namespace Nucleus.Coop.Services.Handlers
             GameManager manager = Manager;
 
             // The executable path of the first library entry of each game.
-            Dictionary<string, string> supported = manager.User.Games
+            Dictionary<string, string> exePathByGuid = manager.User.Games
                 .Where(g => !string.IsNullOrEmpty(g.GameGuid) && g.ExePath != null)
                 .GroupBy(g => g.GameGuid, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First().ExePath, StringComparer.OrdinalIgnoreCase);
@@ -461,8 +461,8 @@ namespace Nucleus.Coop.Services.Handlers
             Nucleus.Gaming.Coop.UserGameInfo bound = manager.User.Games.FirstOrDefault(g => string.Equals(g.GameGuid, info.GUID, StringComparison.OrdinalIgnoreCase));
             if (bound != null)
             {
-                if (supported.TryGetValue(info.GUID, out string launcher) && string.Equals(launcher, bound.ExePath, StringComparison.OrdinalIgnoreCase))
-                    bound.ExePath = launcher;
+                if (exePathByGuid.TryGetValue(info.GUID, out string exePath) && string.Equals(exePath, bound.ExePath, StringComparison.OrdinalIgnoreCase))
+                    bound.ExePath = exePath;
 
                 core.UserProfile.SaveAsync();
             }
@@ -507,11 +507,11 @@ namespace Nucleus.Coop.Services.Handlers
             }
         }
 
-        private static string NewWorkFolder(string handlers)
+        private static string NewWorkFolder(string handlersFolder)
         {
             // A hidden-style folder inside the handlers folder with 8 hex characters, for example
             // ".install-3f9a1c2b".
-            string folder = System.IO.Path.Combine(handlers, ".install-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string folder = System.IO.Path.Combine(handlersFolder, ".install-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             System.IO.DirectoryInfo info = System.IO.Directory.CreateDirectory(folder);
             // Hiding the folder is best effort. The install proceeds if setting the attribute
             // fails.

@@ -26,7 +26,7 @@ using Newtonsoft.Json;
 namespace Nucleus.Coop.Services.Session
 {
     /// <summary>
-    /// Session domain brain (docs/architecture-bridge.md §7): coordinates the setup
+    /// Session domain brain: coordinates the setup
     /// state and drives the runtime engine through its facades — no engine code is
     /// rewritten, selection/blocking dialogs are replaced by bridge commands. Exactly
     /// one session at a time; SetupSession rejects structural changes while active.
@@ -326,7 +326,7 @@ namespace Nucleus.Coop.Services.Session
             // failure is only logged.
             var act = HotkeyFunction(request.Action);
             // The hotkey functions are STA-affine: an MTA host thread would block forever.
-            var parallel = new System.Threading.Thread(() =>
+            var actionThread = new System.Threading.Thread(() =>
             {
                 try
                 {
@@ -338,8 +338,8 @@ namespace Nucleus.Coop.Services.Session
                 }
             })
             { IsBackground = true, Name = "Nucleus session action" };
-            parallel.SetApartmentState(System.Threading.ApartmentState.STA);
-            parallel.Start();
+            actionThread.SetApartmentState(System.Threading.ApartmentState.STA);
+            actionThread.Start();
             return Build();
         }
 
@@ -447,10 +447,10 @@ namespace Nucleus.Coop.Services.Session
 
         private List<SessionActionInfo> Actions()
         {
-            var gh = GenericGameHandler.Instance;
+            var gameHandler = GenericGameHandler.Instance;
             // Closing counts as not running, so all actions turn unavailable once stop begins.
             var runtime = active != null && active != SessionState.Closing
-                          && gh != null && !gh.HasEnded;
+                          && gameHandler != null && !gameHandler.HasEnded;
             // Implies runtime, so these two need both a running handler and a saved profile.
             var gameLoaded = runtime && GameProfile.Saved;
             return new List<SessionActionInfo>
@@ -468,7 +468,7 @@ namespace Nucleus.Coop.Services.Session
                 SessionService.ActionInfo(
                     SessionAction.SwitchLayout, I18n.T("host.session.actions.switchLayout"), App_Hotkeys.SwitchLayout, gameLoaded),
                 SessionService.ActionInfo(
-                    SessionAction.ShortcutsReminder, I18n.T("host.session.actions.shortcutsReminder"), App_Hotkeys.ShortcutsReminder, runtime && gh.shortcutsReminders.Count > 0),
+                    SessionAction.ShortcutsReminder, I18n.T("host.session.actions.shortcutsReminder"), App_Hotkeys.ShortcutsReminder, runtime && gameHandler.shortcutsReminders.Count > 0),
                 SessionService.ActionInfo(SessionAction.SwitchMergerForeground,
                     I18n.T("host.session.actions.switchMergerForeground"),
                     App_Hotkeys.SwitchMergerForeGroundChild,

@@ -39,16 +39,15 @@ namespace Nucleus.Coop.Services.Session
             // Players come out by Number. Within each player, own devices come before guest
             // devices, each group in its id order.
             return snapshot.Players
-                .OrderBy((SetupPlayer p) => p.Number)
-                .Select((SetupPlayer p) => new SessionSummaryPlayer
+                .OrderBy(p => p.Number)
+                .Select(p => new SessionSummaryPlayer
                 {
                     Number = p.Number,
                     Nickname = string.IsNullOrWhiteSpace(p.Nickname) ? null : p.Nickname,
                     ScreenIndex = p.ScreenIndex,
-                    Devices = p.DeviceIds.Select((string id) => MakeDevice(id, false))
-                        .Concat(p.GuestDeviceIds.Select((string id) => MakeDevice(id, true)))
-                        .Where((SessionSummaryDevice d) => d != null)
-                        .Select((SessionSummaryDevice d) => d).ToList()
+                    Devices = p.DeviceIds.Select(id => MakeDevice(id, false))
+                        .Concat(p.GuestDeviceIds.Select(id => MakeDevice(id, true)))
+                        .Where(d => d != null).ToList()
                 })
                 .ToList();
         }
@@ -68,7 +67,7 @@ namespace Nucleus.Coop.Services.Session
         {
             // Materialized once so Take and Count see the same entries and the log is enumerated
             // only once.
-            var problems = log.Where((SessionLogEntry e) => e.Level == SessionLogLevel.Error).ToList();
+            var problems = log.Where(e => e.Level == SessionLogLevel.Error).ToList();
             // Blank or whitespace-only error text is reported as null, the same as blank
             // nicknames.
             return new SessionSummary

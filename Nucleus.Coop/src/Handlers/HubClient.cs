@@ -233,8 +233,8 @@ namespace Nucleus.Coop.Services.Handlers
             {
                 foreach (var item in screenshots)
                 {
-                    var obj = item as JObject;
-                    var imageId = obj != null ? Text(obj["imageId"]) : "";
+                    var screenshot = item as JObject;
+                    var imageId = screenshot != null ? Text(screenshot["imageId"]) : "";
                     // Entries that are not objects, or whose imageId fails the pattern, are
                     // dropped without error.
                     if (ImageIdPattern.IsMatch(imageId))
