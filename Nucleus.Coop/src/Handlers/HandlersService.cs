@@ -458,7 +458,7 @@ namespace Nucleus.Coop.Services.Handlers
             }
 
             // A library entry bound to the same game Guid stays bound to it.
-            Nucleus.Gaming.Coop.UserGameInfo bound = manager.User.Games.FirstOrDefault(g => string.Equals(g.GameGuid, info.GUID, StringComparison.OrdinalIgnoreCase));
+            UserGameInfo bound = manager.User.Games.FirstOrDefault(g => string.Equals(g.GameGuid, info.GUID, StringComparison.OrdinalIgnoreCase));
             if (bound != null)
             {
                 if (exePathByGuid.TryGetValue(info.GUID, out string exePath) && string.Equals(exePath, bound.ExePath, StringComparison.OrdinalIgnoreCase))

@@ -125,7 +125,7 @@ namespace Nucleus.Coop.Services.Handlers
             // HttpClient's default 100-second cap would otherwise cut off long downloads.
             http = new HttpClient(handler, disposeHandler: true)
             {
-                Timeout = System.Threading.Timeout.InfiniteTimeSpan,
+                Timeout = Timeout.InfiniteTimeSpan,
             };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("NucleusCoop/3.0.0-beta-7");
         }

@@ -20,9 +20,9 @@ namespace Nucleus.Coop.Services.Library
         /// <summary>The most screenshots downloaded for one game.</summary>
         public const int MaxScreenshots = 5;
 
-        private readonly Handlers.HubClient hub;
+        private readonly HubClient hub;
 
-        public ArtworkDownloader(Handlers.HubClient hub)
+        public ArtworkDownloader(HubClient hub)
         {
             this.hub = hub;
         }
@@ -54,7 +54,7 @@ namespace Nucleus.Coop.Services.Library
             var screenshots = handler.ScreenshotIds;
             // At most MaxScreenshots are fetched: with 8 ids, only indexes 0 to 4. A file already
             // at index i counts as hub screenshot i.
-            for (int i = 0; i < System.Math.Min(MaxScreenshots, screenshots.Count); i++)
+            for (int i = 0; i < Math.Min(MaxScreenshots, screenshots.Count); i++)
             {
                 // On cancellation, files written earlier in the loop stay on disk.
                 cancellationToken.ThrowIfCancellationRequested();

@@ -80,7 +80,7 @@ namespace Nucleus.Coop.Services.Library
         /// <c>InLibrary</c> when its executable path or its game id appears
         /// in <paramref name="library"/>.
         /// </summary>
-        public Task<System.Collections.Generic.List<AutoSearchCandidate>> SearchAsync(
+        public Task<List<AutoSearchCandidate>> SearchAsync(
             IReadOnlyCollection<GenericGameInfo> handlers,
             IReadOnlyCollection<(string game, string path)> library,
             IProgress<GameSearchProgress> progress, CancellationToken cancellationToken,
@@ -108,7 +108,7 @@ namespace Nucleus.Coop.Services.Library
             {
                 // No library rows: InLibrary is left to the caller.
                 var candidates = ToCandidates(GameExecutableSearch.Search(new[] { handler }, searchRoots, progress, cancellationToken, true),
-                    System.Array.Empty<(string game, string path)>());
+                    Array.Empty<(string game, string path)>());
                 // The candidates are sorted, so this is the first by game name, then by executable
                 // path.
                 return candidates.FirstOrDefault();
@@ -119,15 +119,15 @@ namespace Nucleus.Coop.Services.Library
         /// The host's results, deduplicated by game and executable, mapped and
         /// sorted by game name, then by executable path.
         /// </summary>
-        internal static System.Collections.Generic.List<AutoSearchCandidate> ToCandidates(
-            System.Collections.Generic.IEnumerable<GameSearchResult> results, System.Collections.Generic.IReadOnlyCollection<(string game, string path)> library)
+        internal static List<AutoSearchCandidate> ToCandidates(
+            IEnumerable<GameSearchResult> results, IReadOnlyCollection<(string game, string path)> library)
         {
             // Blank paths and ids are left out, so a library row with an empty field marks no
             // candidate.
-            var inLibraryPaths = new System.Collections.Generic.HashSet<string>(
-                library.Select(l => l.path).Where(p => !string.IsNullOrEmpty(p)), System.StringComparer.OrdinalIgnoreCase);
-            var inLibraryGames = new System.Collections.Generic.HashSet<string>(
-                library.Select(l => l.game).Where(id => !string.IsNullOrEmpty(id)), System.StringComparer.OrdinalIgnoreCase);
+            var inLibraryPaths = new HashSet<string>(
+                library.Select(l => l.path).Where(p => !string.IsNullOrEmpty(p)), StringComparer.OrdinalIgnoreCase);
+            var inLibraryGames = new HashSet<string>(
+                library.Select(l => l.game).Where(id => !string.IsNullOrEmpty(id)), StringComparer.OrdinalIgnoreCase);
 
             return results
                 .Where(r => r.Game?.GUID != null)

@@ -263,13 +263,13 @@ namespace Nucleus.Coop.Services.Library
         /// <summary>Each recycle-bin root is queried once per menu open - the probe is per volume, not per folder.</summary>
         internal sealed class RecycleBins
         {
-            private readonly System.Func<string, bool> query;
+            private readonly Func<string, bool> query;
             private readonly Dictionary<string, bool> byRoot = new Dictionary<string, bool>(
-                System.StringComparer.OrdinalIgnoreCase);
+                StringComparer.OrdinalIgnoreCase);
             /// <summary>
             /// The probe can be replaced; by default it is FileUtil.HasRecycleBin.
             /// </summary>
-            public RecycleBins(System.Func<string, bool> query = null) { this.query = query ?? FileUtil.HasRecycleBin; }
+            public RecycleBins(Func<string, bool> query = null) { this.query = query ?? FileUtil.HasRecycleBin; }
 
             public bool Has(string path)
             {
@@ -323,7 +323,7 @@ namespace Nucleus.Coop.Services.Library
             // comes from UserDataDeletion.ForMenuItem. Only IO and access errors become
             // ActionFailed; any other exception propagates unchanged.
             try { await UserDataDeletion.DeleteAsync(folder, DeleteMode.RecycleBin); }
-            catch (Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 throw new BridgeException(BridgeErrorKind.ActionFailed,
                     I18n.T("host.library.errors.deleteFailed", new { path = folder, error = ex.Message }),
@@ -343,7 +343,7 @@ namespace Nucleus.Coop.Services.Library
             if (string.IsNullOrEmpty(suffix)) return targets;
             // Roots that differ only in case or a trailing backslash would give the same path.
             // Distinct removes only the case duplicates.
-            foreach (var root in roots.Distinct(System.StringComparer.OrdinalIgnoreCase))
+            foreach (var root in roots.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 try
                 {

@@ -178,7 +178,7 @@ namespace Nucleus.Coop.Services.Library
         }
 
         // One entry per game rather than per change; the first kind found for a game is kept.
-        internal static List<ReloadedHandler> Describe(HandlerChanges changes, System.Func<string, bool> stillLoaded)
+        internal static List<ReloadedHandler> Describe(HandlerChanges changes, Func<string, bool> stillLoaded)
         {
             List<ReloadedHandler> reloaded = new List<ReloadedHandler>();
 
@@ -190,7 +190,7 @@ namespace Nucleus.Coop.Services.Library
 
                     // Ids are compared ignoring case, so differently cased GUIDs count as one
                     // game.
-                    if (string.IsNullOrEmpty(id) || reloaded.Any(r => string.Equals(r.GameId, id, System.StringComparison.OrdinalIgnoreCase)))
+                    if (string.IsNullOrEmpty(id) || reloaded.Any(r => string.Equals(r.GameId, id, StringComparison.OrdinalIgnoreCase)))
                     {
                         continue;
                     }

@@ -26,7 +26,7 @@ namespace Nucleus.Coop.Services.Library
         private readonly GameDtoFactory dto;
         private readonly GameMenuActions menu;
         // Artwork downloads run one at a time.
-        private readonly System.Threading.SemaphoreSlim artworkQueue = new System.Threading.SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim artworkQueue = new SemaphoreSlim(1, 1);
 
         public LibraryService(NucleusCore core)
         {

@@ -47,7 +47,7 @@ namespace Nucleus.Coop.Services.Session
         private string sessionGameId = "";
         private string sessionGameName = "";
         private List<SessionSummaryPlayer> sessionPlayers = new List<SessionSummaryPlayer>();
-        private Nucleus.Bridge.Contracts.SessionSummary lastSession;
+        private SessionSummary lastSession;
         private bool reachedRunning;
         private string lastSignature;
         private int endedOnce;                // 0/1: finish once per session
@@ -326,7 +326,7 @@ namespace Nucleus.Coop.Services.Session
             // failure is only logged.
             var act = HotkeyFunction(request.Action);
             // The hotkey functions are STA-affine: an MTA host thread would block forever.
-            var actionThread = new System.Threading.Thread(() =>
+            var actionThread = new Thread(() =>
             {
                 try
                 {
@@ -338,7 +338,7 @@ namespace Nucleus.Coop.Services.Session
                 }
             })
             { IsBackground = true, Name = "Nucleus session action" };
-            actionThread.SetApartmentState(System.Threading.ApartmentState.STA);
+            actionThread.SetApartmentState(ApartmentState.STA);
             actionThread.Start();
             return Build();
         }
@@ -455,21 +455,21 @@ namespace Nucleus.Coop.Services.Session
             var gameLoaded = runtime && GameProfile.Saved;
             return new List<SessionActionInfo>
             {
-                SessionService.ActionInfo(
+                ActionInfo(
                     SessionAction.ToggleTopmost, I18n.T("host.session.actions.toggleTopmost"), App_Hotkeys.TopMost, runtime),
-                SessionService.ActionInfo(
+                ActionInfo(
                     SessionAction.SetFocus, I18n.T("host.session.actions.setFocus"), App_Hotkeys.SetFocus, runtime),
-                SessionService.ActionInfo(
+                ActionInfo(
                     SessionAction.ResetWindows, I18n.T("host.session.actions.resetWindows"), App_Hotkeys.ResetWindows, runtime),
                 // cutscenes + layout poll the live game process: only while a game
                 // is genuinely loaded
-                SessionService.ActionInfo(
+                ActionInfo(
                     SessionAction.CutscenesMode, I18n.T("host.session.actions.cutscenesMode"), App_Hotkeys.CutscenesMode, gameLoaded),
-                SessionService.ActionInfo(
+                ActionInfo(
                     SessionAction.SwitchLayout, I18n.T("host.session.actions.switchLayout"), App_Hotkeys.SwitchLayout, gameLoaded),
-                SessionService.ActionInfo(
+                ActionInfo(
                     SessionAction.ShortcutsReminder, I18n.T("host.session.actions.shortcutsReminder"), App_Hotkeys.ShortcutsReminder, runtime && gameHandler.shortcutsReminders.Count > 0),
-                SessionService.ActionInfo(SessionAction.SwitchMergerForeground,
+                ActionInfo(SessionAction.SwitchMergerForeground,
                     I18n.T("host.session.actions.switchMergerForeground"),
                     App_Hotkeys.SwitchMergerForeGroundChild,
                     runtime && WindowsMerger.Instance != null)

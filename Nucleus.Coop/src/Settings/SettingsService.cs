@@ -36,8 +36,8 @@ namespace Nucleus.Coop.Services.Settings
                 ReadReminderLocale(), I18n.Locale, System.StringComparison.OrdinalIgnoreCase);
             // ReadReminderLocale returns null when the record is missing or unreadable, which
             // counts as a language change and redraws both images.
-            bool keyboardNeeded = languageChanged || !System.IO.File.Exists(KeyboardReminderPath);
-            bool gamepadNeeded = languageChanged || !System.IO.File.Exists(GamepadReminderPath);
+            bool keyboardNeeded = languageChanged || !File.Exists(KeyboardReminderPath);
+            bool gamepadNeeded = languageChanged || !File.Exists(GamepadReminderPath);
             if (keyboardNeeded || gamepadNeeded)
                 RenderRemindersInBackground(keyboardNeeded, gamepadNeeded);
             // Every language change redraws both images, whatever the record says.
@@ -65,21 +65,21 @@ namespace Nucleus.Coop.Services.Settings
 
         /// <summary>The localized keyboard reminder file.</summary>
         private static string KeyboardReminderPath =>
-            System.IO.Path.Combine(NucleusPaths.Shortcuts, "KbShortcutsReminder.jpeg");
+            Path.Combine(NucleusPaths.Shortcuts, "KbShortcutsReminder.jpeg");
 
         /// <summary>The localized gamepad reminder file.</summary>
         private static string GamepadReminderPath =>
-            System.IO.Path.Combine(NucleusPaths.Shortcuts, "XShortcutsReminder.jpeg");
+            Path.Combine(NucleusPaths.Shortcuts, "XShortcutsReminder.jpeg");
 
         private static string ReminderLocalePath =>
-            System.IO.Path.Combine(NucleusPaths.Shortcuts, "ShortcutsReminder.language");
+            Path.Combine(NucleusPaths.Shortcuts, "ShortcutsReminder.language");
 
         private static string ReadReminderLocale()
         {
             try
             {
-                return System.IO.File.Exists(ReminderLocalePath)
-                    ? System.IO.File.ReadAllText(ReminderLocalePath).Trim()
+                return File.Exists(ReminderLocalePath)
+                    ? File.ReadAllText(ReminderLocalePath).Trim()
                     : null;
             }
             catch (System.Exception ex)
@@ -95,7 +95,7 @@ namespace Nucleus.Coop.Services.Settings
             var schema = new SettingsSchema();
             foreach (SettingSectionDefinition section in SettingsCatalog.Sections)
             {
-                var dto = new Nucleus.Bridge.Contracts.SettingsSection
+                var dto = new SettingsSection
                 {
                     Id = section.Id,
                     Title = section.Title,
@@ -153,8 +153,8 @@ namespace Nucleus.Coop.Services.Settings
         {
             // A missing request or missing values fail the call instead of saving nothing.
             if (request?.Values == null)
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.InvalidParams, "values are required.");
+                throw new BridgeException(
+                    BridgeErrorKind.InvalidParams, "values are required.");
 
             var current = GetValues();
             // Only fields present in the request get their dynamic choices enumerated again. A
@@ -225,15 +225,15 @@ namespace Nucleus.Coop.Services.Settings
         public System.Collections.Generic.List<ValidationError> SetPlayers(PlayerIdentities players)
         {
             if (players?.Players == null)
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.InvalidParams, "players are required.");
+                throw new BridgeException(
+                    BridgeErrorKind.InvalidParams, "players are required.");
 
             (System.Collections.Generic.List<ValidationError> errors, System.Collections.Generic.List<PlayerIdentity> save)
                 = PlayerIdentitiesRules.Validate(players.Players, CurrentPlayers());
             if (errors.Count > 0) return errors;
 
             // CreateDirectory does nothing when the folder already exists.
-            System.IO.Directory.CreateDirectory(Globals.GameProfilesFolder);
+            Directory.CreateDirectory(Globals.GameProfilesFolder);
             foreach (PlayerIdentity p in save)
             {
                 // Player numbers start at 1 and cache indexes at 0, so player 1 is index 0.
@@ -263,9 +263,9 @@ namespace Nucleus.Coop.Services.Settings
         {
             string path = GameFolderPath(request);
             // Only folders that exist now can be added; the error carries the normalized path.
-            if (!System.IO.Directory.Exists(path))
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.FolderNotFound,
+            if (!Directory.Exists(path))
+                throw new BridgeException(
+                    BridgeErrorKind.FolderNotFound,
                     I18n.T("host.errors.folderNotFound"), new { folderNotFound = path });
 
             // The event fires only when AddFolder reports a change. The refreshed list is returned
@@ -305,7 +305,7 @@ namespace Nucleus.Coop.Services.Settings
                 Folders = folders.Select(f => new GameFolder
                 {
                     Path = f,
-                    Exists = System.IO.Directory.Exists(f)
+                    Exists = Directory.Exists(f)
                 }).ToList()
             };
 
@@ -315,26 +315,26 @@ namespace Nucleus.Coop.Services.Settings
             // request or path becomes "" and is rejected below.
             string path = request?.Path?.Trim().Trim('"') ?? "";
             if (path.Length == 0)
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.InvalidParams, "path is required.");
+                throw new BridgeException(
+                    BridgeErrorKind.InvalidParams, "path is required.");
 
             // Only full paths are accepted; a path rooted at the current drive is not.
             try
             {
                 // "\Games" is rooted at the current drive and is rejected. "\\server\share" and
                 // "C:\Games" are accepted.
-                if (!System.IO.Path.IsPathRooted(path)
+                if (!Path.IsPathRooted(path)
                     || (path.StartsWith("\\", System.StringComparison.Ordinal)
                         && !path.StartsWith("\\\\", System.StringComparison.Ordinal)))
                     throw new System.ArgumentException("not a full path", "request");
-                return System.IO.Path.GetFullPath(path);
+                return Path.GetFullPath(path);
             }
             catch (System.Exception)
             {
                 // Every failure lands here, including the ArgumentException above and whatever
                 // GetFullPath throws, and all of them give the same InvalidParams error.
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.InvalidParams, "path is not a valid folder path.");
+                throw new BridgeException(
+                    BridgeErrorKind.InvalidParams, "path is not a valid folder path.");
             }
         }
 
@@ -344,13 +344,13 @@ namespace Nucleus.Coop.Services.Settings
             // An omitted button count means a two-button combo.
             int buttons = request?.Buttons ?? 2;
             if (buttons != 1 && buttons != 2)
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.InvalidParams, "buttons must be 1 or 2.");
+                throw new BridgeException(
+                    BridgeErrorKind.InvalidParams, "buttons must be 1 or 2.");
             // Checked before capturing, so a missing gamepad fails at once instead of waiting for
             // a timeout.
             if (!GamepadComboCapture.AnyConnected(gamepads))
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.DeviceRequired, I18n.T("host.settings.errors.noGamepad"), new { reason = "noGamepad" });
+                throw new BridgeException(
+                    BridgeErrorKind.DeviceRequired, I18n.T("host.settings.errors.noGamepad"), new { reason = "noGamepad" });
 
             try
             {
@@ -363,8 +363,8 @@ namespace Nucleus.Coop.Services.Settings
             }
             catch (System.TimeoutException)
             {
-                throw new Nucleus.Bridge.BridgeException(
-                    Nucleus.Bridge.BridgeErrorKind.DeviceRequired,
+                throw new BridgeException(
+                    BridgeErrorKind.DeviceRequired,
                     I18n.T("host.settings.errors.noButtonPressed"), new { reason = "timeout" });
             }
         }
@@ -407,7 +407,7 @@ namespace Nucleus.Coop.Services.Settings
                                               values.TryGetValue(r.Key, out string v) ? v : "",
                                               2, out string _) ?? System.Array.Empty<int>()))
                             .ToList();
-                        string images = System.IO.Path.Combine(NucleusPaths.GamepadImages, gamepadType);
+                        string images = Path.Combine(NucleusPaths.GamepadImages, gamepadType);
                         ShortcutsReminderRenderer.RenderGamepad(GamepadReminderPath, rows,
                             gamepadType, images);
                     }
@@ -427,7 +427,7 @@ namespace Nucleus.Coop.Services.Settings
         /// to 32.
         /// </summary>
         private static bool IsDefaultNickname(string nickname) =>
-            System.Linq.Enumerable.Range(1, PlayerIdentitiesRules.MaxPlayers)
+            Enumerable.Range(1, PlayerIdentitiesRules.MaxPlayers)
                 .Any(n => System.StringComparer.OrdinalIgnoreCase.Equals(
                               nickname, PlayerIdentitiesRules.DefaultNickname(n)));
 
@@ -435,7 +435,7 @@ namespace Nucleus.Coop.Services.Settings
         /// The identities currently stored, with default names and IDs left blank.
         /// </summary>
         private static System.Collections.Generic.List<PlayerIdentity> CurrentPlayers()
-            => System.Linq.Enumerable.Range(1, PlayerIdentitiesRules.MaxPlayers).Select(n =>
+            => Enumerable.Range(1, PlayerIdentitiesRules.MaxPlayers).Select(n =>
             {
                 int i = n - 1;
                 string nickname = PlayersIdentityCache.GetNicknameAt(i) ?? "";

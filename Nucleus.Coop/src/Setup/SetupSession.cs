@@ -275,7 +275,7 @@ namespace Nucleus.Coop.Services.Setup
         }
 
         /// <summary>Tells the page the saved profiles changed.</summary>
-        public void ProfilesChanged() => Events.Emit(new Nucleus.Bridge.Contracts.ProfilesChanged { GameId = Game?.GameGuid ?? "" });
+        public void ProfilesChanged() => Events.Emit(new ProfilesChanged { GameId = Game?.GameGuid ?? "" });
 
         /// <summary>
         /// Runs <paramref name="action"/> and collects the error prompts the engine raises meanwhile

@@ -274,7 +274,7 @@ namespace Nucleus.Coop.Services.Setup
 
             // This is empty when there is no primary screen. In that case IsPrimary can only match
             // a screen whose own bounds are empty.
-            var primaryMonitor = System.Windows.Forms.Screen.PrimaryScreen?.Bounds ?? Rectangle.Empty;
+            var primaryMonitor = Screen.PrimaryScreen?.Bounds ?? Rectangle.Empty;
 
             for (int s = 0; s < screens.Length; s++)
             {
