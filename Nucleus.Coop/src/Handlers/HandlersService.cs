@@ -417,7 +417,7 @@ namespace Nucleus.Coop.Services.Handlers
             if (!overwrite && (sameFileInstalled || existingTitle != null))
             {
                 string name = existing?.GameName ?? title;
-                throw new BridgeException(BridgeErrorKind.Conflict, I18n.T("host.handlersFolder.errors.alreadyInstalled", new { name }), new { reason = "alreadyInstalled", gameId = existing?.GUID, gameName = name, recycleBin = FileUtil.HasRecycleBin(handlersFolder) });
+                throw new BridgeException(BridgeErrorKind.Conflict, I18n.T("host.handlers.errors.alreadyInstalled", new { name }), new { reason = "alreadyInstalled", gameId = existing?.GUID, gameName = name, recycleBin = FileUtil.HasRecycleBin(handlersFolder) });
             }
             // A different title is returned only when the Guid matches. For example, installed
             // "GameA.js" and incoming "GameA_v2.js" with the same Guid returns "GameA". A
